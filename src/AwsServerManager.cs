@@ -1,0 +1,18 @@
+using Elravo.Comm.Processors;
+using Elravo.Server.Shared;
+using Elravo.Utils.Manifests;
+
+namespace Elravo.Server.Server
+{
+    public class AwsServerManager : AwsManager
+    {
+        public AwsServerManager()
+            : base("AwsServer")
+        {
+            Logger = ApplicationManifest.GetLogger();
+
+            var awsProcessor = new ServerAwsProcessor(Server);
+            AddProcessor(awsProcessor);
+        }
+    }
+}
