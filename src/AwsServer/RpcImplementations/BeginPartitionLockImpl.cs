@@ -3,7 +3,6 @@ namespace Elravo.Server.Server.RpcImplementations
     using Elravo.Comm.Rpc;
     using System;
     using System.IO;
-    using Elravo.Server.Server.Processors;
     using Elravo.Server.Shared;
     using Elravo.Server.Shared.Messages;
     using Elravo.Server.Shared.Rows;

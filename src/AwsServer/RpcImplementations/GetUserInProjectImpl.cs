@@ -4,7 +4,6 @@ namespace Elravo.Server.Server.RpcImplementations
     using Elravo.Comm.Rpc;
     using Elravo.Server.Server;
     using Elravo.Server.Shared;
-    using Elravo.Server.Shared.ChangeManagement;
     using Elravo.Server.Shared.Messages;
     using Elravo.Server.Shared.Rows;
     using System.Collections.Generic;

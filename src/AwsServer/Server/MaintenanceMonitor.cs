@@ -34,7 +34,7 @@ namespace Elravo.Server.Server
       Intervall = Math.Max(1, Math.Min(intervall, 300)) * 60;    
 
       var searchPath = CommandLineParams.GetSwitchValue("mm.searchpaths", Aws.Database.DataBasePath);
-      var split = searchPath.SplitAndTrim("" + Path.PathSeparator, StaticUtils.TrimmingType.Overall, StaticUtils.CleanupType.Duplicates);
+      var split = searchPath.SplitAndTrim("" + Path.PathSeparator, TrimmingType.Overall, CleanupType.Duplicates);
       mSearchPaths = new List<string>();
       
       foreach (var x in split)

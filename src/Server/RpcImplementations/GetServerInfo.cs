@@ -89,7 +89,7 @@ namespace Elravo.Server.Server.RpcImplementations
 
             lProperties.Add(new PropertyValue("MinVers", "2.4.0"));
 
-            lProperties.Add(new PropertyValue("SrvVers", StaticUtils.FileUtils.GetVersionString(
+            lProperties.Add(new PropertyValue("SrvVers", FileUtils.GetVersionString(
                 lAppInfo.EntryAssembly.ManifestModule.FullyQualifiedName, false,
                 3 + (lAppInfo.IsDevelopment ? 1 : 0))));
 

@@ -7,7 +7,6 @@ using Elravo.Comm.Rpc;
 using Elravo.Comm.Message;
 using Elravo.Comm.Processors;
 using Elravo.Utils;
-using Elravo.Utils.Logging;
 using Elravo.Utils.StaticUtils;
 using Elravo.Server.Shared;
 using Elravo.Server.Shared.Rows;

@@ -8,12 +8,9 @@ using Elravo.Comm.Processors;
 using Elravo.Comm.Rpc;
 using Elravo.Utils;
 using Elravo.Utils.Qml;
-using Elravo.Server.Shared.Exceptions;
 using System.Diagnostics.Contracts;
-using Elravo.Server.Shared.Utils;
 using Elravo.Server.Shared.Qml;
 using Elravo.Utils.StaticUtils;
-using Elravo.Comm.Common;
 
 namespace Elravo.Server.Server.RpcImplementations
 {

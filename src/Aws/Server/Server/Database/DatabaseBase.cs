@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
-using System.Threading;
 using Elravo.Comm.Rpc;
 using Elravo.Comm.Sockets;
-using Elravo.Server.Server.Utils;
 using Elravo.Server.Shared;
 using Elravo.Server.Shared.Rows;
 using Elravo.Tools.Licensing;
@@ -425,7 +423,7 @@ namespace Elravo.Server.Server.Database
 			return null;
 		}
 
-        public void LogEvent(ServerEventType aEventType, User aUser, Project aProject, string aMessage, string aCustomData)
+        public void LogEvent(ServerEventType aEventType, User aUser, Project aProject, string aMessage, string aCustomData = null)
         {
 			try
 			{

@@ -17,6 +17,7 @@ namespace Elravo.Server.Server.Database
 	using Elravo.Utils.Logger;
 	using Elravo.Utils.Manifests;
 	using Elravo.Utils.StaticUtils;
+	using Lock = Elravo.Server.Shared.Rows.Lock;
 
 	public class SqliteDatabase : DatabaseBase
 	{
@@ -336,7 +337,7 @@ namespace Elravo.Server.Server.Database
 					}
 					catch (SQLiteException e)
 					{
-						if (e.ResultCode == SQLiteErrorCode.NotADatabase)
+						if (e.ResultCode == SQLiteErrorCode.NotADb)
 						{
 							this.Close();
 							continue; // wrong password

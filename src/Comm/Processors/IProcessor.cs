@@ -1,0 +1,10 @@
+namespace Elravo.Comm.Processors
+{
+    /// <summary>
+    /// Handles the requests of the connections of a server.
+    /// </summary>
+    public interface IProcessor
+    {
+        MessageSender MessageSender { get; }
+    }
+}

@@ -1,0 +1,39 @@
+namespace Elravo.Comm.Rpc
+{
+    public enum RpcStatusCodes
+    {
+        NoError = 0,
+        AccessDenied,
+        CantCreateUser,
+        CantEnterPartitioningMode,
+        CantOpenExclusive,
+        CantUpdateUser,
+        DataInconsistent,
+        DatabaseException,
+        DowngradeRequired,
+        InvalidPassword,
+        InvalidState,
+        LicenseExpired,
+        LicenseKeyMismatch,
+        LocksPresent,
+        LoginNotAllowed,
+        MandatoryParameterMissing,
+        NeedExclusiveModeToCleanup,
+        NeedsFullUpdate,
+        NoApiLicense,
+        NoCAL,
+        NoCALAvailable,
+        NoLicense,
+        NoLockPresent,
+        ProjectAlreadyOpen,
+        ProjectAlreadyOpenedExclusive,
+        ProjectDeactivated,
+        ProjectNotFound,
+        ProjectUnavailable,
+        ServerDbUnavailable,
+        ServerFail,
+        Underlicensed,
+        UserNotFound,
+        UsersWorking
+    }
+}

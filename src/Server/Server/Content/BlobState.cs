@@ -1,0 +1,10 @@
+namespace Elravo.Server.Server.Content
+{
+    public enum BlobState
+    {
+        NotFound,
+        AccessDenied,
+        FingerPrintMatch,
+        Delivered
+    }
+}

@@ -1,0 +1,9 @@
+namespace Elravo.Utils.Qml
+{
+    public enum IndentionMode
+    {
+        None,
+        Spaces,
+        Tabs
+    }
+}
