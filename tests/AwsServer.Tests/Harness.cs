@@ -12,6 +12,8 @@ using Elravo.Comm.Rpc;
 using Elravo.Server.Server;
 using Elravo.Server.Shared.Messages;
 using Elravo.Server.Shared.Qml;
+using Elravo.Server.Shared.Rows;
+using Elravo.Tools.Licensing;
 using Elravo.Utils;
 using Elravo.Utils.Qml;
 using Xunit;
@@ -64,6 +66,35 @@ namespace AwsServer.Tests
             Assert.Equal(RpcStatusCodes.NoError, lClient.GetServerInfo().Status);
             Assert.Equal(RpcStatusCodes.NoError, lClient.Login(aUser, aStoredPassword, aMachine).Status);
             return lClient;
+        }
+
+        /// <summary>
+        /// Behind the licence check: a manifest as the licence service would issue it, with these CAL counts.
+        /// </summary>
+        public LicenseManifest GrantLicenses(int aMultiUser = 5, int aFloating = 5, int aViewer = 5, params Guid[] aComponents)
+        {
+            var lManifest = new LicenseManifest { Key = "TEST-KEY" };
+            lManifest.Licensee.DisplayName = "Test Licensee";
+            lManifest.ProductLicense.Expiry = DateTime.UtcNow.AddDays(30).Ticks;
+            lManifest.Licenses.Add(new LicenseManifest.License { Id = LicenseGlobals.DraftMultiUserGuid, Type = LicenseType.Cal, Count = aMultiUser });
+            lManifest.Licenses.Add(new LicenseManifest.License { Id = LicenseGlobals.DraftFloatingMultiUserGuid, Type = LicenseType.Cal, Count = aFloating });
+            lManifest.Licenses.Add(new LicenseManifest.License { Id = LicenseGlobals.DraftViewerGuid, Type = LicenseType.Cal, Count = aViewer });
+            foreach (Guid lComponent in aComponents)
+            {
+                lManifest.Licenses.Add(new LicenseManifest.License { Id = lComponent, Type = LicenseType.Component, DisplayName = "Component " + lComponent });
+            }
+            Aws.LicenseManifest = lManifest;
+            return lManifest;
+        }
+
+        /// <summary>
+        /// A plain user in the database, holding these CALs; its stored password is its login name.
+        /// </summary>
+        public User CreateUser(string aLogin, params Guid[] aLicenses)
+        {
+            var lUser = new User { LoginName = aLogin, DisplayName = aLogin, Password = aLogin, Active = true, CanChangePassword = true, Id = Aws.Database.GetNextUserId() };
+            Aws.Database.CreateUser(lUser, aLicenses);
+            return lUser;
         }
 
         public void Dispose()
