@@ -7,7 +7,6 @@ namespace System.DirectoryServices
 {
     /// <summary>
     /// A path into the directory ("LDAP://server/DC=example,DC=com") plus the credentials to bind with.
-    /// Every bind reads the LDIF file anew, so edits to it are seen at once.
     /// </summary>
     public class DirectoryEntry
     {
@@ -41,44 +40,29 @@ namespace System.DirectoryServices
 
         public void Close()
         {
-            // Nothing is held open: each bind reads the LDIF file anew.
+            // nothing is held open: each bind reads the LDIF file anew
         }
 
         /// <summary>
-        /// The base DN of the path: the part after the host ("" for the root).
+        /// The DN after the host ("" for none).
         /// </summary>
         internal string BaseDn
         {
             get
             {
-                int lScheme = mPath == null ? -1 : mPath.IndexOf("://", StringComparison.Ordinal);
-                string lSchemeName = lScheme < 0 ? string.Empty : mPath.Substring(0, lScheme).ToUpperInvariant();
-                if (lSchemeName != "LDAP" && lSchemeName != "LDAPS" && lSchemeName != "GC")
-                {
-                    throw new COMException("Unknown error (0x80005000)", unchecked((int)0x80005000));
-                }
-
-                string lRest = mPath.Substring(lScheme + 3);
+                string lRest = mPath.Substring(mPath.IndexOf("://", StringComparison.Ordinal) + 3);
                 int lSlash = lRest.IndexOf('/');
-                if (lSlash >= 0)
-                {
-                    return lRest.Substring(lSlash + 1).Trim();
-                }
-
-                // "LDAP://DC=example,DC=com" (no server) or "LDAP://server" (no DN)
-                return lRest.Contains('=') ? lRest.Trim() : string.Empty;
+                return lSlash < 0 ? string.Empty : lRest.Substring(lSlash + 1);
             }
         }
 
         internal LdifDirectory Bind()
         {
-            string lBaseDn = BaseDn;
             LdifDirectory lDirectory = LdifDirectory.Load();
             lDirectory.CheckCredentials(mUserName, mPassword);
-
-            if (lBaseDn.Length > 0 && lDirectory.FindEntry(lBaseDn) == null)
+            if (BaseDn.Length > 0 && lDirectory.Find(BaseDn) == null)
             {
-                throw new COMException("There is no such object on the server.", unchecked((int)0x80072030));
+                throw new COMException("There is no such object on the server.");
             }
             return lDirectory;
         }

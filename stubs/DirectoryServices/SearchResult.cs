@@ -8,12 +8,19 @@ namespace System.DirectoryServices
 {
     public class SearchResult
     {
-        internal SearchResult(ResultPropertyCollection aProperties)
+        internal SearchResult(LdifEntry aEntry, string[] aPropertiesToLoad)
         {
-            Properties = aProperties;
+            Properties = new ResultPropertyCollection();
+            foreach (string lName in aPropertiesToLoad)
+            {
+                if (aEntry[lName].Count > 0)
+                {
+                    Properties.Add(lName, aEntry[lName]);
+                }
+            }
         }
 
-        public ResultPropertyCollection Properties { get; }
+        public ResultPropertyCollection Properties { get; private set; }
     }
 
     public class SearchResultCollection : IEnumerable, IDisposable
@@ -32,27 +39,23 @@ namespace System.DirectoryServices
 
         public void Dispose()
         {
-            // Nothing to release.
         }
     }
 
     /// <summary>
-    /// The loaded properties of one result; names are case-insensitive.
+    /// The loaded properties of one result; names ignore case, a missing property has no values.
     /// </summary>
     public class ResultPropertyCollection
     {
         private readonly Dictionary<string, ResultPropertyValueCollection> mProperties =
             new Dictionary<string, ResultPropertyValueCollection>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>
-        /// The values of the property; a missing property gives an empty collection.
-        /// </summary>
         public ResultPropertyValueCollection this[string aName]
         {
             get
             {
                 ResultPropertyValueCollection lValues;
-                return mProperties.TryGetValue(aName, out lValues) ? lValues : new ResultPropertyValueCollection(new object[0]);
+                return mProperties.TryGetValue(aName, out lValues) ? lValues : new ResultPropertyValueCollection(new List<object>());
             }
         }
 
@@ -61,34 +64,22 @@ namespace System.DirectoryServices
             return mProperties.ContainsKey(aName);
         }
 
-        internal void Add(string aName, IReadOnlyList<object> aValues)
+        internal void Add(string aName, List<object> aValues)
         {
-            mProperties[aName.ToLowerInvariant()] = new ResultPropertyValueCollection(aValues);
+            mProperties[aName] = new ResultPropertyValueCollection(aValues);
         }
     }
 
-    public class ResultPropertyValueCollection : IEnumerable
+    public class ResultPropertyValueCollection : ReadOnlyCollectionBase
     {
-        private readonly List<object> mValues;
-
-        internal ResultPropertyValueCollection(IEnumerable<object> aValues)
+        internal ResultPropertyValueCollection(List<object> aValues)
         {
-            mValues = new List<object>(aValues);
-        }
-
-        public int Count
-        {
-            get { return mValues.Count; }
+            InnerList.AddRange(aValues);
         }
 
         public object this[int aIndex]
         {
-            get { return mValues[aIndex]; }
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return mValues.GetEnumerator();
+            get { return InnerList[aIndex]; }
         }
     }
 }
