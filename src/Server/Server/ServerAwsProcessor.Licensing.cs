@@ -1,7 +1,10 @@
 using System;
+using Elravo.Comm;
 using Elravo.Comm.Rpc;
 using Elravo.Server.Shared.Messages;
+using Elravo.Services.Licensing;
 using Elravo.Tools.Licensing;
+using Elravo.Tools.ServiceDiscovery;
 using Elravo.Tools.VersionInfo;
 
 namespace Elravo.Server.Server
@@ -42,7 +45,7 @@ namespace Elravo.Server.Server
         }
 
         /// <summary>
-        /// Assigned users; for the floating CAL the logged-in users holding it.
+        /// Assigned users; for the floating CAL the logged-in sessions holding it (not those leaving: Logout).
         /// </summary>
         public int GetNumberOfUsedLicenses(Guid aLicenseGuid)
         {
@@ -50,7 +53,8 @@ namespace Elravo.Server.Server
             {
                 return Database.CountLicenses(aLicenseGuid);
             }
-            return GetSessions(true).FindAll(s => s.User != null && AwsUtils.GetGuidsFromString(s.User.Licenses).Contains(aLicenseGuid)).Count;
+            return GetSessions(true).FindAll(s => s.State == SessionState.Active && s.User != null
+                                                  && AwsUtils.GetGuidsFromString(s.User.Licenses).Contains(aLicenseGuid)).Count;
         }
 
         public bool LicenseAvailable(Guid aLicenseGuid)
@@ -58,8 +62,16 @@ namespace Elravo.Server.Server
             return GetNumberOfUsedLicenses(aLicenseGuid) < GetCurrentNumberOfLicenses(aLicenseGuid);
         }
 
+        /// <summary>
+        /// Whether the counts stay valid with the user who is logging in: an assigned CAL already counts that
+        /// user (used &lt;= granted); a floating CAL counts only the sessions logged in so far, so one seat must be free.
+        /// </summary>
         public bool LicenseCountsValid(Guid aLicenseGuid)
         {
+            if (aLicenseGuid == LicenseGlobals.DraftFloatingMultiUserGuid)
+            {
+                return LicenseAvailable(aLicenseGuid);
+            }
             return GetNumberOfUsedLicenses(aLicenseGuid) <= GetCurrentNumberOfLicenses(aLicenseGuid);
         }
 
@@ -84,17 +96,33 @@ namespace Elravo.Server.Server
 
         public void ActivateLicense(string aLicenseKey)
         {
-            Logger.Warning("Licence activation: the licence service is not available");
+            AskLicenseService("activation", lService => lService.Activate(aLicenseKey));
         }
 
         public void UpdateLicense(string aLicenseKey)
         {
-            Logger.Warning("Licence update: the licence service is not available");
+            AskLicenseService("update", lService => lService.Update(aLicenseKey));
         }
 
         public void DeactivateLicense(string aLicenseKey)
         {
-            Logger.Warning("Licence deactivation: the licence service is not available");
+            AskLicenseService("deactivation", lService => lService.Deactivate(aLicenseKey));
+        }
+
+        /// <summary>
+        /// Sends a request to the licence service that the ServiceDiscoverer located. Its answer is the refusal:
+        /// it is logged and the server keeps the licence it had.
+        /// </summary>
+        private void AskLicenseService(string aAction, Func<LicenseService, string> aRequest)
+        {
+            ServiceDiscoverer lDiscoverer = ServiceDiscoverer.Instance;
+            LicenseService lService = lDiscoverer != null ? lDiscoverer.LicenseService : null;
+            if (lService == null)
+            {
+                Logger.Warning("Licence {0}: the licence service was not located", aAction);
+                return;
+            }
+            Logger.Warning("Licence {0} refused by the licence service: {1}", aAction, aRequest(lService));
         }
     }
 }

@@ -1,3 +1,5 @@
+using Elravo.Services.Licensing;
+
 namespace Elravo.Tools.ServiceDiscovery
 {
     /// <summary>
@@ -7,13 +9,25 @@ namespace Elravo.Tools.ServiceDiscovery
     {
         public static ServiceDiscoverer Instance { get; private set; }
 
+        /// <summary>
+        /// The licence service once located; null before.
+        /// </summary>
+        public LicenseService LicenseService { get; private set; }
+
         public ServiceDiscoverer()
         {
             Instance = this;
         }
 
+        /// <summary>
+        /// Locates the licence service, anew when aForce is set.
+        /// </summary>
         public void StartDiscovery(bool aForce)
         {
+            if (aForce || LicenseService == null)
+            {
+                LicenseService = new LicenseService();
+            }
         }
     }
 }
