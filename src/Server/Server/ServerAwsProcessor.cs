@@ -35,6 +35,8 @@ namespace Elravo.Server.Server
 
         static ServerAwsProcessor()
         {
+            // Windows code pages: the CSV user import reads code page 1252 unless -useutf8
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             foreach (Type lType in typeof(ServerAwsProcessor).Assembly.GetTypes())
             {
                 if (!lType.IsAbstract && typeof(RpcImplementation).IsAssignableFrom(lType) && lType.Name.EndsWith("Impl"))
