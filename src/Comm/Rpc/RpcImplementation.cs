@@ -46,12 +46,27 @@ namespace Elravo.Comm.Rpc
         protected abstract MessageBase DoWork();
 
         /// <summary>
-        /// Runs DoWork and adds its payload to the reply of the implementation this one was built from.
+        /// Runs DoWork and adds its payload, error tags and status to the reply of the implementation this one was
+        /// built from; an AbortProcessingException goes on to that implementation.
         /// </summary>
         public void IncludePayload()
         {
-            DoWork();
-            mParent.mPayload.ContentFrags.AddRange(mPayload.ContentFrags);
+            try
+            {
+                DoWork();
+            }
+            finally
+            {
+                mParent.mPayload.ContentFrags.AddRange(mPayload.ContentFrags);
+                foreach (var lTag in mEnvelope.ErrorTags)
+                {
+                    mParent.mEnvelope.ErrorTags[lTag.Key] = lTag.Value;
+                }
+                if (mEnvelope.StatusCode != RpcStatusCodes.NoError)
+                {
+                    mParent.mEnvelope.StatusCode = mEnvelope.StatusCode;
+                }
+            }
         }
 
         /// <summary>

@@ -110,6 +110,19 @@ namespace Elravo.Comm.Sockets
             }
         }
 
+        /// <summary>
+        /// Waits until the requests received so far (and the clean-up after a close) are handled.
+        /// </summary>
+        public void WaitUntilIdle(int aTimeoutMs)
+        {
+            Task lQueue;
+            lock (mQueueLock)
+            {
+                lQueue = mQueue;
+            }
+            ((IAsyncResult)lQueue).AsyncWaitHandle.WaitOne(aTimeoutMs);
+        }
+
         public bool Send(QmlElementNode aFrame)
         {
             byte[] lData = Encoding.UTF8.GetBytes(aFrame.ToString(new QmlWriteSettings()));

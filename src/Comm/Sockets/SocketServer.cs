@@ -98,6 +98,11 @@ namespace Elravo.Comm.Sockets
             {
                 lConnection.Close();
             }
+            // the sessions are cleaned up before the processors stop
+            foreach (var lConnection in lConnections)
+            {
+                lConnection.WaitUntilIdle(5000);
+            }
             foreach (var lProcessor in mProcessors)
             {
                 lProcessor.Stop();
@@ -119,18 +124,28 @@ namespace Elravo.Comm.Sockets
                 }
                 lClient.NoDelay = true;
                 var lConnection = new SocketConnection(this, lClient, Interlocked.Increment(ref mNextConnectionId));
-                lock (mConnections)
-                {
-                    mConnections[lConnection.ConnectionId] = lConnection;
-                }
-                var lGreeting = new QmlElementNode("Greeting", "ConnectionId", lConnection.ConnectionId.ToString());
-                foreach (var lProcessor in mProcessors)
-                {
-                    lProcessor.ConnectionOpened(lConnection.ConnectionId, lGreeting);
-                }
-                lConnection.Send(lGreeting);
-                lConnection.StartReading();
+                // a new session takes a while (its key pair): the next client need not wait for it
+                ThreadPool.QueueUserWorkItem(s => Open(lConnection));
             }
+        }
+
+        private void Open(SocketConnection aConnection)
+        {
+            var lGreeting = new QmlElementNode("Greeting", "ConnectionId", aConnection.ConnectionId.ToString());
+            foreach (var lProcessor in mProcessors)
+            {
+                lProcessor.ConnectionOpened(aConnection.ConnectionId, lGreeting);
+            }
+            // the greeting is the first frame: the connection is reachable for pushes only after it
+            if (!aConnection.Send(lGreeting))
+            {
+                return;
+            }
+            lock (mConnections)
+            {
+                mConnections[aConnection.ConnectionId] = aConnection;
+            }
+            aConnection.StartReading();
         }
 
         private SocketConnection GetConnection(int aConnectionId)

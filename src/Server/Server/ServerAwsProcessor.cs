@@ -207,7 +207,13 @@ namespace Elravo.Server.Server
             {
                 var lContext = new RequestContext(this, lSession, aMessage, aConnectionId);
                 var lImplementation = (RpcImplementation)Activator.CreateInstance(lType, lContext);
-                return lImplementation.Run();
+                MessageBase lReply = lImplementation.Run();
+                if (lSession.State == SessionState.Leaving)
+                {
+                    // logged out: the connection stays, as a session that has not logged in
+                    lSession.Invalidate();
+                }
+                return lReply;
             }
             catch (Exception e)
             {
@@ -235,7 +241,7 @@ namespace Elravo.Server.Server
             }
         }
 
-        /// <param name="aLoggedInOnly">only sessions whose user logged in</param>
+        /// <param name="aLoggedInOnly">only sessions whose user logged in and is not logging out</param>
         public List<AwsServerSession> GetSessions(bool aLoggedInOnly)
         {
             lock (mSessions)
@@ -243,7 +249,7 @@ namespace Elravo.Server.Server
                 var lResult = new List<AwsServerSession>();
                 foreach (var lSession in mSessions.Values)
                 {
-                    if (!aLoggedInOnly || lSession.IsAuthenticated)
+                    if (!aLoggedInOnly || (lSession.IsAuthenticated && lSession.State != SessionState.Leaving))
                     {
                         lResult.Add(lSession);
                     }

@@ -15,7 +15,8 @@ namespace Elravo.Server.Shared.Qml
     /// <summary>
     /// The wire form of messages, rows and payload fragments. An object is an element named after its class;
     /// its simple properties are attributes (Guid as text, byte[] as base64, DateTime as ticks, enums by name),
-    /// its rows, property dictionaries and Qml nodes are child elements named after the property.
+    /// its rows, property dictionaries and Qml nodes are child elements named after the property (a Qml node
+    /// that already bears that name as it is).
     /// </summary>
     public static class QmlConverter
     {
@@ -141,6 +142,10 @@ namespace Elravo.Server.Shared.Qml
                         lDictNode.Attributes[lPair.Key] = lPair.Value;
                     }
                     lNode.AddNode(lDictNode);
+                }
+                else if (lQml != null && lQml.TagName == lInfo.Name)
+                {
+                    lNode.AddNode(lQml);
                 }
                 else if (lQml != null)
                 {
