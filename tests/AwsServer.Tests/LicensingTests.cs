@@ -142,11 +142,11 @@ namespace AwsServer.Tests
             using (var lAdmin = mServer.Login())
             {
                 QmlElementNode lPush = lAdmin.WaitForPush("LicenseInfoMessage");
-                Assert.Equal(new[] { 2, 0 }, Counts(lPush.Element("LicenseOverview").Element("LicenseOverview"), Floating));
-                Assert.NotNull(lPush.Element("ComponentOverview").Element("ComponentOverview"));
+                Assert.Equal(new[] { 2, 0 }, Counts(lPush.Element("LicenseOverview"), Floating));
+                Assert.NotNull(lPush.Element("ComponentOverview"));
                 using (mServer.Login("f1", "f1"))
                 {
-                    while ((lPush = lAdmin.WaitForPush("LicenseInfoMessage")) != null && Counts(lPush.Element("LicenseOverview").Element("LicenseOverview"), Floating)[1] == 0)
+                    while ((lPush = lAdmin.WaitForPush("LicenseInfoMessage")) != null && Counts(lPush.Element("LicenseOverview"), Floating)[1] == 0)
                     {
                     }
                     Assert.NotNull(lPush);
