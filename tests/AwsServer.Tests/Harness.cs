@@ -127,7 +127,7 @@ namespace AwsServer.Tests
         public string Tag(string aName)
         {
             var lTags = Node.Element("ErrorTags");
-            return lTags == null ? null : lTags.Attributes[aName];
+            return lTags == null ? null : lTags.Attributes[System.Xml.XmlConvert.EncodeLocalName(aName)];
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace Elravo.Server.Server.RpcImplementations
             var removedUserSession = Aws.FindUser(project, user.Guid);
             if (removedUserSession != null)
             {
-                Aws.LockManager.ReleaseLockReservations(Session);
+                Aws.LockManager.ReleaseLockReservations(removedUserSession);
                 removedUserSession.CurrentProject = null;
                 Aws.Processor.MessageSender.PostMessage(updateMsg, removedUserSession.ConnectionId);
             }

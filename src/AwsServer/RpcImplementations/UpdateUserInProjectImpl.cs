@@ -28,7 +28,7 @@ namespace Elravo.Server.Server.RpcImplementations
                 if (sessionPr == null || sessionPr.RightLevel != RightLevel.Admin)
                     throw new AbortProcessingException(RpcStatusCodes.AccessDenied);
 
-            User user = Aws.Database.FindUser(request.UserGuidRef);
+            User user = Aws.Database.FindUser(request.UserGuidRef, true);
             if (user == null) throw new AbortProcessingException(RpcStatusCodes.UserNotFound);
 
             // check for existing PR

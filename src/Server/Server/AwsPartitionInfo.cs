@@ -9,14 +9,17 @@ namespace Elravo.Server.Server
     /// <summary>
     /// The partitions of a project as the client sends them (PartData) and the server stores them (a Blob).
     /// Binary layout: the 4 ASCII bytes "AWPI", a version byte (1), an Int32 count (little-endian),
-    /// then count partition Guids of 16 bytes each (Guid.ToByteArray order), sorted and distinct.
+    /// then count partition Guids of 16 bytes each (Guid.ToByteArray order). The server keeps them distinct and
+    /// writes them in ascending order of those 16 bytes (compared as unsigned, first byte first).
     /// </summary>
     public class AwsPartitionInfo
     {
         private const byte cVersion = 1;
         private static readonly byte[] sMagic = Encoding.ASCII.GetBytes("AWPI");
 
-        private readonly SortedSet<Guid> mPartitions = new SortedSet<Guid>();
+        private static readonly IComparer<Guid> sByteOrder = Comparer<Guid>.Create((a, b) => ((ReadOnlySpan<byte>)a.ToByteArray()).SequenceCompareTo(b.ToByteArray()));
+
+        private readonly SortedSet<Guid> mPartitions = new SortedSet<Guid>(sByteOrder);
 
         public bool Valid { get; private set; }
 
@@ -67,7 +70,7 @@ namespace Elravo.Server.Server
         }
 
         /// <summary>
-        /// SHA-1 (hex) of the binary form: equal partition sets give equal hashes.
+        /// SHA-1 (lower-case hex) of the binary form: equal partition sets give equal hashes.
         /// </summary>
         public string GetPartitionHash()
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
+using System.Xml;
 using Elravo.Comm.Message;
 using Elravo.Comm.Message.Headers;
 using Elravo.Comm.Rpc;
@@ -49,7 +50,7 @@ namespace Elravo.Server.Shared.Qml
                 var lTags = new QmlElementNode("ErrorTags");
                 foreach (var lTag in lEnvelope.ErrorTags)
                 {
-                    lTags.Attributes[lTag.Key] = lTag.Value;
+                    lTags.Attributes[XmlConvert.EncodeLocalName(lTag.Key)] = lTag.Value;
                 }
                 lNode.AddNode(lTags);
             }
@@ -200,7 +201,7 @@ namespace Elravo.Server.Shared.Qml
             {
                 foreach (var lTag in lTags.Attributes)
                 {
-                    lMessage.ErrorTags[lTag.Key] = lTag.Value;
+                    lMessage.ErrorTags[XmlConvert.DecodeName(lTag.Key)] = lTag.Value;
                 }
             }
             return lMessage;
