@@ -187,7 +187,7 @@ namespace AwsServer.Tests
             Assert.Equal("P", Ok(lInfo(lAdmin)).Fragment("Project").Attributes["DisplayName"]);
 
             Ok(mAlice.Call("RelayClientNotification", new ClientNotifyEventMessage { EventType = ClientNotificationEventType.BuildStructureAvailable }));
-            Assert.NotNull(Event(mVera, "ClientNotifyEventMessage", "Refresh"));
+            Assert.NotNull(Event(lAdmin, "ClientNotifyEventMessage", "Refresh"));
 
             Is(RpcStatusCodes.AccessDenied, Project(mVera, "DeactivateProject"));
             Is(RpcStatusCodes.InvalidState, Project(mAlice, "DeleteProject"));
@@ -273,8 +273,9 @@ namespace AwsServer.Tests
             Assert.Equal("1", lRefused.Tag("#Locks"));
             Assert.Equal("1", lRefused.Tag("#Users"));
             Ok(mBob.Call("UnlockPartition", new UnlockPartitionMessage { ProjectGuid = mP, PartitionGuid = A, LockGuid = lLock }));
+            mBob.WaitForPush("", 0);
             Ok(Open(mAlice, true));
-            Assert.NotNull(Event(mBob, "ClientNotifyEventMessage", "Refresh"));
+            Assert.Null(Event(mBob, "ClientNotifyEventMessage", "Refresh").Attributes["GuidRef"]);
             Assert.True(Row().ExclusivelyLocked);
         }
 
