@@ -177,13 +177,14 @@ namespace Elravo.Comm.Sockets
 
         internal void ConnectionClosed(SocketConnection aConnection)
         {
-            lock (mConnections)
-            {
-                mConnections.Remove(aConnection.ConnectionId);
-            }
             foreach (var lProcessor in mProcessors)
             {
                 lProcessor.ConnectionClosed(aConnection.ConnectionId);
+            }
+            // only now: Stop waits for the clean-up of the connections it still finds
+            lock (mConnections)
+            {
+                mConnections.Remove(aConnection.ConnectionId);
             }
         }
 

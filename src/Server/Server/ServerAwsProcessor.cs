@@ -122,9 +122,13 @@ namespace Elravo.Server.Server
         public override void Stop()
         {
             StopJobs();
-            if (Database != null)
+            if (Database != null && Database.IsOpen)
             {
-                Database.Close();
+                // not while a command runs on the connection
+                lock (Database.GetLockObject())
+                {
+                    Database.Close();
+                }
             }
         }
 
