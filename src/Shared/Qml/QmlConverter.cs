@@ -16,8 +16,8 @@ namespace Elravo.Server.Shared.Qml
     /// <summary>
     /// The wire form of messages, rows and payload fragments. An object is an element named after its class;
     /// its simple properties are attributes (Guid as text, byte[] as base64, DateTime as ticks, enums by name),
-    /// its rows, property dictionaries and Qml nodes are child elements named after the property (a Qml node
-    /// that already bears that name as it is).
+    /// its rows and property dictionaries are child elements named after the property, its Qml nodes child
+    /// elements as they are.
     /// </summary>
     public static class QmlConverter
     {
@@ -144,15 +144,9 @@ namespace Elravo.Server.Shared.Qml
                     }
                     lNode.AddNode(lDictNode);
                 }
-                else if (lQml != null && lQml.TagName == lInfo.Name)
-                {
-                    lNode.AddNode(lQml);
-                }
                 else if (lQml != null)
                 {
-                    var lWrapper = new QmlElementNode(lInfo.Name);
-                    lWrapper.AddNode(lQml);
-                    lNode.AddNode(lWrapper);
+                    lNode.AddNode(lQml);
                 }
                 else if (lValue is IRow)
                 {
