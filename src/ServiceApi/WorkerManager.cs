@@ -70,6 +70,8 @@ namespace Elravo.ServiceApi
                 {
                     LogException(aLogger, e, "{0}: setup failed", lWorker.Name);
                     Raise(StartFailed, lWorker);
+                    lEntry.Terminated = true;
+                    RaiseStopped(lEntry);
                     continue;
                 }
 

@@ -8,6 +8,7 @@ using Elravo.ServiceApi;
 using Elravo.Utils;
 using Elravo.Utils.Data;
 using Elravo.Utils.Logger;
+using Elravo.Utils.Manifests;
 using Elravo.Utils.Qml;
 using Xunit;
 
@@ -156,6 +157,25 @@ namespace AwsServer.Tests
                 Scheduler.UnregisterJob(lJob);
                 Scheduler.UnregisterJob(lOnce);
             }
+        }
+    }
+
+    public class WorkerTests
+    {
+        [Fact]
+        public void WorkerWhoseSetupFailsEndsAsStopped()
+        {
+            CommandLineParams.Init(new[] { "-server", "-listeners=udp://127.0.0.1:10701" });
+            ApplicationManifest.Instance.Packages["AwsServerCore"] = new InplaceServerHandle();
+            var lEvents = new List<string>();
+            var lManager = new WorkerManager();
+            lManager.AddWorker(typeof(AwsWorker), -1);
+            lManager.StartFailed += aWorker => lEvents.Add("StartFailed");
+            lManager.Stopped += aWorker => lEvents.Add("Stopped");
+
+            lManager.StartAll(new DummyLogger());
+            lManager.StopAll();
+            Assert.Equal(new[] { "StartFailed", "Stopped" }, lEvents);
         }
     }
 }
