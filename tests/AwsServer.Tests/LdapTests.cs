@@ -86,8 +86,12 @@ namespace AwsServer.Tests
         [Fact]
         public void LdapSync_CreatesTheActiveMembersOfTheUserGroupAndNestedGroups()
         {
+            File.WriteAllText(mSettingsFile, cSettings.Replace("</LDAPSettings>", "<ViewerGroup>CN=Designers,OU=Groups,DC=example,DC=com</ViewerGroup>"
+                + "<UseSSL>true</UseSSL><AutoSyncType>Daily</AutoSyncType><AutoSyncTime>18:30</AutoSyncTime></LDAPSettings>"));
             using (var lServer = new TestServer())
             {
+                Assert.True(lServer.Aws.LdapConnector.UseSSL);
+                Assert.Equal(new TimeSpan(18, 30, 0), lServer.Aws.LdapConnector.Time.ToLocalTime().TimeOfDay);
                 Sync(lServer);
                 Assert.Equal(new[] { "ServerAdmin" }, lServer.Aws.Database.GetUserList().Select(u => u.LoginName));
 
@@ -103,6 +107,7 @@ namespace AwsServer.Tests
                 Assert.Equal(Convert.ToHexString(new Guid(cAnnaGuid).ToByteArray()), lAnna.ExternalReference);
                 Assert.Empty(lServer.Aws.Database.FindUserLicenses(lAnna));
                 Assert.Equal(AccountType.Ldap, Find(lServer, "bo").AccountType);
+                Assert.Equal(new[] { LicenseGlobals.DraftViewerGuid }, lServer.Aws.Database.FindUserLicenses(Find(lServer, "bo")));
                 Assert.Null(Find(lServer, "carl"));
                 Assert.Null(Find(lServer, "dora"));
             }

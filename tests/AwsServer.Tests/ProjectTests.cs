@@ -170,6 +170,9 @@ namespace AwsServer.Tests
             Assert.Equal(nameof(BlobState.FingerPrintMatch), lBlob(mVera, lStored.IdProjectIcon, Convert.ToHexString(SHA1.HashData(new byte[] { 4, 5 }))).Attributes["State"]);
             Assert.Equal(Convert.ToBase64String(PartData(A, B)), lBlob(mBob, mP, null).Attributes["BlobData"]);
             Assert.Equal(nameof(BlobState.AccessDenied), lBlob(mVera, mP, null).Attributes["State"]);
+            Ok(SetRight(mAlice, mVeraUser, RightLevel.NoAccess));
+            Assert.Equal(nameof(BlobState.AccessDenied), lBlob(mVera, mP, null).Attributes["State"]);
+            Is(RpcStatusCodes.AccessDenied, Open(mVera));
             Assert.Equal(nameof(BlobState.NotFound), lBlob(mVera, Guid.NewGuid(), null).Attributes["State"]);
         }
 
@@ -264,6 +267,7 @@ namespace AwsServer.Tests
             Assert.Equal(AB, Row().PartitionHash);
 
             Reply lOpened = Ok(Open(mBob));
+            Assert.Equal(new[] { "alice", "bob" }, Ok(mBob.Call("GetUserList")).Fragment("Users").Elements.Select(u => u.Attributes["LoginName"]).OrderBy(n => n));
             Assert.NotNull(lOpened.Property("MaxId"));
             Assert.Equal(Convert.ToBase64String(PartData(A, B)), lOpened.Property("PartInfo").Attributes["ValueBlob"]);
             Assert.Empty(lOpened.Fragment("Locks").Elements);
@@ -297,9 +301,10 @@ namespace AwsServer.Tests
 
             lLock = new Guid(Ok(Begin(mAlice, B)).Fragment("Lock").Attributes["Guid"]);
             Ok(mAlice.Call("RollbackPartitionLock", new RollbackPartitionLockMessage { ProjectGuid = mP, PartitionGuid = B, LockGuid = lLock }));
-            Ok(Begin(mBob, B));
+            var lBobs = new Guid(Ok(Begin(mBob, B)).Fragment("Lock").Attributes["Guid"]);
             mBob.Dispose();
             Assert.True(System.Threading.SpinWait.SpinUntil(() => Begin(mAlice, B).Status == RpcStatusCodes.NoError, 5000));
+            Assert.Null(mServer.Aws.LockManager.GetLock(lBobs));
 
             Is(RpcStatusCodes.NeedsFullUpdate, Begin(mAlice, A, Hash(A)));
             Is(RpcStatusCodes.AccessDenied, Begin(mVera, A));
@@ -333,6 +338,7 @@ namespace AwsServer.Tests
             Assert.Equal(B.ToString(), Event(mBob, "PartitionStateNotificationMessage", "DeletedPartition").Element("Lock").Attributes["Partition"]);
             Assert.Equal(C.ToString(), Event(mBob, "PartitionStateNotificationMessage", "ReplacedLock").Element("Lock").Attributes["Partition"]);
             Assert.Null(LockOf(B));
+            Assert.DoesNotContain(mServer.Aws.Database.GetLocks(Row()), l => l.Partition == B);
             Assert.Equal("alice", LockOf(C).LockerName);
             Assert.Equal(Hash(A, C), Row().PartitionHash);
             Is(RpcStatusCodes.NeedsFullUpdate, Begin(mBob, B));

@@ -160,6 +160,12 @@ namespace AwsServer.Tests
                 Assert.Equal("true", lUpdated.Fragment("User").Attributes["IsOnline"]);
                 User lStored = lServer.Aws.Database.FindUser(lGuid);
                 Assert.Equal(new[] { "Caroline", "Caroline", "carol@example.org" }, new[] { lStored.LoginName, lStored.DisplayName, lStored.EMail });
+
+                lServer.CreateUser("Dave");
+                lUpdated = lAdmin.Call("UpdateUser", new UpdateUserMessage { User = new User { Guid = lGuid, LoginName = "Caroline", DisplayName = "Dave" } });
+                Assert.Equal(RpcStatusCodes.CantUpdateUser, lUpdated.Status);
+                Assert.Equal("rc_uau", lUpdated.Tag("Reason"));
+                Assert.Equal("Caroline", lServer.Aws.Database.FindUser(lGuid).LoginName);
             }
         }
 

@@ -107,7 +107,8 @@ namespace Elravo.Server.Server.RpcImplementations
             }
 
             // verify that there isn't another user with the desired new login name already
-            User lUserWithNewName = Aws.Database.FindUser( aUser.LoginName );
+            // (a generic user's changed display name becomes its login name, see UpdateUserRow)
+            User lUserWithNewName = Aws.Database.FindUser( lExistingUser.AccountType == AccountType.User && !string.Equals( aUser.DisplayName, lExistingUser.DisplayName ) ? aUser.DisplayName : aUser.LoginName );
             if ( lUserWithNewName != null && lUserWithNewName.Guid != lExistingUser.Guid )
             {
                 mEnvelope.StatusCode = RpcStatusCodes.CantUpdateUser;

@@ -134,6 +134,7 @@ namespace Elravo.Server.Server
           foreach (var rsv in taken_list)
           {
             l.Remove(rsv.Partition);
+            mAllLocks.Remove(rsv.Guid);
           }
         }
       }
@@ -272,6 +273,7 @@ namespace Elravo.Server.Server
             if (l != null)
             {
               aLock = l;
+              Database.DeleteRow(aLock);
             }
           }
           else
@@ -367,9 +369,12 @@ namespace Elravo.Server.Server
     /// <returns></returns>
     public Lock GetLock(Guid aLockId)
     {
-      Lock res = null;
-      mAllLocks.TryGetValue(aLockId, out res);
-      return res;
+      lock (mLockLock)
+      {
+        Lock res = null;
+        mAllLocks.TryGetValue(aLockId, out res);
+        return res;
+      }
     }
 
     /// <summary>
@@ -380,14 +385,17 @@ namespace Elravo.Server.Server
     /// <returns></returns>
     public Lock FindLockForPartition(Guid aProject, Guid aPartition)
     {
-      Lock res = null;
-
-      LockList l = null;
-      if (mCurrentLocks.TryGetValue(aProject, out l))
+      lock (mLockLock)
       {
-        l.TryGetValue(aPartition, out res);
+        Lock res = null;
+
+        LockList l = null;
+        if (mCurrentLocks.TryGetValue(aProject, out l))
+        {
+          l.TryGetValue(aPartition, out res);
+        }
+        return res;
       }
-      return res;
     }
 
     /// <summary>
@@ -454,21 +462,24 @@ namespace Elravo.Server.Server
         return;
       }
 
-      var lockList = new List<Lock>();
-      LockList l;
-      if (mCurrentLocks.TryGetValue(aProjectGuid, out l))
+      lock (mLockLock)
       {
-        Lock lockEntry;
-        foreach (var x in aParitions)
+        var lockList = new List<Lock>();
+        LockList l;
+        if (mCurrentLocks.TryGetValue(aProjectGuid, out l))
         {
-          if (l.TryGetValue(x, out lockEntry))
+          Lock lockEntry;
+          foreach (var x in aParitions)
           {
-            lockList.Add(lockEntry);
+            if (l.TryGetValue(x, out lockEntry))
+            {
+              lockList.Add(lockEntry);
+            }
           }
-        }
-        foreach (var x in lockList)
-        {
-          UnlockPartition(aProjectGuid, x);
+          foreach (var x in lockList)
+          {
+            UnlockPartition(aProjectGuid, x);
+          }
         }
       }
     }

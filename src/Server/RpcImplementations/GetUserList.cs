@@ -12,6 +12,7 @@ using Elravo.Server.Shared.Messages;
 using Elravo.Tools.Licensing;
 
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Elravo.Server.Server.RpcImplementations
 {
@@ -77,7 +78,7 @@ namespace Elravo.Server.Server.RpcImplementations
                 List<Guid> lUserKeys = new List<Guid>(lUserMap.Keys);
                 foreach (Guid lKey in lUserKeys)
                 {
-                    if (!lRightsMap.ContainsKey(lKey))
+                    if (!lRightsMap.Values.Any(r => r.IdUser == lKey))
                     {
                         lUserMap.Remove(lKey);
                     }
@@ -94,7 +95,7 @@ namespace Elravo.Server.Server.RpcImplementations
                 }
             }
 
-            mPayload.ContentFrags.Add(new ItemList<User>(lUsers, "Users"));
+            mPayload.ContentFrags.Add(new ItemList<User>(lUsers.FindAll(u => lUserMap.ContainsKey(u.Guid)), "Users"));
 
             if (aSession.CurrentProject == null) // user administration
             {

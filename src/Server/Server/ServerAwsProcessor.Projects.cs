@@ -179,7 +179,7 @@ namespace Elravo.Server.Server
         }
 
         /// <summary>
-        /// Images for any logged-in client; a project's partition info for the users with a right on that project.
+        /// Images for any logged-in client; a project's partition info for the users with access to that project.
         /// </summary>
         public bool AllowBlobAccess(RequestContext aContext, Blob aBlob)
         {
@@ -193,7 +193,7 @@ namespace Elravo.Server.Server
                 return true;
             }
             var lProject = Database.FindRowByPrimaryKey<Project>(aBlob.Guid);
-            return lProject != null && Database.FindPrimaryRight(lSession.User, lProject) != null;
+            return lProject != null && Database.HasProjectAccess(lSession.User, lProject);
         }
     }
 }

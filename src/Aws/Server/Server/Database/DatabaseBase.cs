@@ -385,7 +385,7 @@ namespace Elravo.Server.Server.Database
 						values[Project.ScmConfigurationProperty] = aUpdatedProjectData.ScmConfiguration;
 						values[Project.ScmProviderGuidProperty] = aUpdatedProjectData.ScmProviderGuid;
 					}
-					UpdateRow(TblProjects, aUpdatedProjectData.Guid, values);
+					UpdateRow(TblProjects, aUpdatedProjectData.Guid, values, trans);
 
 					// done
 					trans.Commit();

@@ -267,6 +267,8 @@ namespace Elravo.Server.Server
             break;
 
           case cTagUseSSL:
+            bool useSSL;
+            UseSSL = bool.TryParse(en.InnerText.Trim(), out useSSL) && useSSL;
             break;
 
           case cTagSearchRoot:
@@ -276,6 +278,18 @@ namespace Elravo.Server.Server
 
           case cTagUserGroup:
             mUsersGroupName = en.InnerText;
+            break;
+
+          case cTagViewerGroup:
+            mViewerGroupName = en.InnerText;
+            break;
+
+          case cTagFloatingUserGroup:
+            mFloatingGroupName = en.InnerText;
+            break;
+
+          case cTagMultiUserGroup:
+            mMultiUserGroupName = en.InnerText;
             break;
 
         }
@@ -307,7 +321,7 @@ namespace Elravo.Server.Server
           if (time != null)
           {
             DateTime scheduledTime;
-            if (DateTime.TryParseExact(time.InnerText, new string[] { "hh:mm", "hh:mm:ss" }, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out scheduledTime))
+            if (DateTime.TryParseExact(time.InnerText, new string[] { "HH:mm", "HH:mm:ss" }, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out scheduledTime))
             {
               this.Time = scheduledTime.ToUniversalTime();
             }

@@ -29,7 +29,7 @@ namespace Elravo.Server.Server.RpcImplementations
                 if (lProject == null) throw new AbortProcessingException(RpcStatusCodes.ProjectNotFound);
                 if (lProject.Active == false) throw new AbortProcessingException(RpcStatusCodes.ProjectDeactivated);
                 PrimaryRight lRight = Aws.Database.FindPrimaryRight(Session.User, lProject);
-                if (lRight == null) throw new AbortProcessingException(RpcStatusCodes.AccessDenied, "No right on project");
+                if (lRight == null || lRight.RightLevel == RightLevel.NoAccess) throw new AbortProcessingException(RpcStatusCodes.AccessDenied, "No right on project");
     
                 if(Aws.IsProjectDisabled(lProject.Guid) == true)
                 {
