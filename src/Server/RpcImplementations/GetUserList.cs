@@ -72,13 +72,13 @@ namespace Elravo.Server.Server.RpcImplementations
 
             if (aSession.CurrentProject != null)
             {
-                Dictionary<Guid, PrimaryRight> lRightsMap = Aws.Database.ListToMap(
-                    Aws.Database.FindPrimaryRightsForProject(aSession.CurrentProject));
+                HashSet<Guid> lProjectMembers = new HashSet<Guid>(
+                    Aws.Database.FindPrimaryRightsForProject(aSession.CurrentProject).Select(r => r.IdUser));
 
                 List<Guid> lUserKeys = new List<Guid>(lUserMap.Keys);
                 foreach (Guid lKey in lUserKeys)
                 {
-                    if (!lRightsMap.Values.Any(r => r.IdUser == lKey))
+                    if (!lProjectMembers.Contains(lKey))
                     {
                         lUserMap.Remove(lKey);
                     }
