@@ -11,8 +11,7 @@ namespace Elravo.Server.Server
         {
             Logger = ApplicationManifest.GetLogger();
 
-            var awsProcessor = new ServerAwsProcessor(Server);
-            AddProcessor(awsProcessor);
+            AddProcessor(new ServerAwsProcessor(Server));
         }
     }
 }

@@ -303,10 +303,10 @@ namespace Elravo.Server.Server
       {
         if (autoSync.InnerText.Equals("Interval", StringComparison.InvariantCultureIgnoreCase))
         {
-          var intervall = aConfig.DocumentElement.SelectSingleNode("/AutoSyncInterval") as QmlElementNode;
+          var intervalNode = aConfig.DocumentElement.SelectSingleNode("/AutoSyncInterval") as QmlElementNode;
 
           int interval;
-          if (intervall != null && int.TryParse(intervall.InnerText, out interval))
+          if (intervalNode != null && int.TryParse(intervalNode.InnerText, out interval))
           {
             this.Intervall = 60 * Math.Min(Math.Max(5, interval), 10080);
           }

@@ -17,13 +17,13 @@ namespace Elravo.Server.Server
             if (CommandLineParams.HasSwitch("server"))
             {
                 sManager = new WorkerManager();
-                sManager.Logger = (Logger)NitroLogger.GetLogger("Inplace Workflow Server");
+                sManager.Logger = NitroLogger.GetLogger("Inplace Workflow Server");
 
                 sManager.AddWorker(typeof(AwsWorker), -1);
 
                 sManager.StartFailed += WorkerStartFailed;
 
-                sManager.StartAll(sManager.Logger as Logger);
+                sManager.StartAll(sManager.Logger);
             }
 
             return 0;
@@ -39,7 +39,7 @@ namespace Elravo.Server.Server
             return 0;
         }
 
-        private void WorkerStartFailed(BaseWorkerThread aPworker)
+        private void WorkerStartFailed(BaseWorkerThread aWorker)
         {
             sManager.Stopped += WorkerStopped;
         }
