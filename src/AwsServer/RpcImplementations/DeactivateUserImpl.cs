@@ -21,14 +21,14 @@ namespace Elravo.Server.Server.RpcImplementations
 
             if (aUserSessions != null && aUserSessions.Count > 0)
             {
-                var mgs = new ClientNotifyEventMessage(Processor)
+                var msg = new ClientNotifyEventMessage(Processor)
                 {
                     EventType = ClientNotificationEventType.UserDeactivated,
                     UserName = Session.User.ToString(),
                 };
 
                 var conIds = aUserSessions.Select((s) => s.ConnectionId).ToList();
-                Processor.MessageSender.BroadcastMessage(mgs, conIds);
+                Processor.MessageSender.BroadcastMessage(msg, conIds);
                 Aws.ProjectsChanged(Context, Guid.Empty, conIds);
             }
 

@@ -13,7 +13,7 @@ namespace Elravo.Server.Server.RpcImplementations
         public DeleteUserImpl(RequestContext aContext) : base(aContext) { }
         public DeleteUserImpl(RpcImplementation aOther) : base(aOther) { }
 
-        protected override MessageBase DoSubWork(User aUser, List<AwsServerSession> aSession)
+        protected override MessageBase DoSubWork(User aUser, List<AwsServerSession> aUserSessions)
         {
             Aws.LockManager.DeleteAllUserLocks(aUser.Guid);
             Aws.Database.DeleteUser(aUser.Guid);

@@ -16,10 +16,7 @@ namespace Elravo.Server.Server.RpcImplementations
 
         protected override MessageBase DoWork()
         {
-            var session = Context.Session as AwsServerSession;
-            var processor = this.Context.Processor;
-
-            if (!session.IsAuthenticated) throw new AbortProcessingException(RpcStatusCodes.InvalidState);
+            if (!Session.IsAuthenticated) throw new AbortProcessingException(RpcStatusCodes.InvalidState);
             if (!Session.User.IsServerAdmin()) throw new AbortProcessingException(RpcStatusCodes.InvalidState);
 
             LicenseOverview ovw = new LicenseOverview(this.Context);

@@ -17,7 +17,6 @@ namespace Elravo.Server.Server.RpcImplementations
         protected override MessageBase DoWork()
         {
             var session = Context.Session as AwsServerSession;
-            var processor = this.Context.Processor;
             GetUserInProjectMessage request = Context.Message as GetUserInProjectMessage;
             if (request == null)
                 throw new AbortProcessingException(RpcStatusCodes.MandatoryParameterMissing);

@@ -29,14 +29,14 @@ namespace Elravo.Server.Server.RpcImplementations
             User user = Aws.Database.FindUser(usrId);
             if (user == null) throw new AbortProcessingException(RpcStatusCodes.UserNotFound);
 
-            var userSession = Aws.GetFilteredSessionList(
+            var userSessions = Aws.GetFilteredSessionList(
                     (s, o) => s.User != null && s.User.Guid == usrId,
                     null,
                     Session,
                     true
                 );
 
-            return DoSubWork(user, userSession);
+            return DoSubWork(user, userSessions);
         }
     }
 }

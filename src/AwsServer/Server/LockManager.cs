@@ -298,16 +298,16 @@ namespace Elravo.Server.Server
           throw new AbortProcessingException(RpcStatusCodes.DatabaseException, e.ToString());
         }
 
-        LockList l2 = null;
-        if (!mCurrentLocks.TryGetValue(aProjectGuid, out l2))
+        LockList currentList = null;
+        if (!mCurrentLocks.TryGetValue(aProjectGuid, out currentList))
         {
-          l2 = new LockList();
-          mCurrentLocks[aProjectGuid] = l2;
+          currentList = new LockList();
+          mCurrentLocks[aProjectGuid] = currentList;
         }
 
-        if (l2 != null)
+        if (currentList != null)
         {
-          l2.Remove(aLock.Partition);
+          currentList.Remove(aLock.Partition);
         }
         mAllLocks.Remove(aLock.Guid);
       }
@@ -337,7 +337,7 @@ namespace Elravo.Server.Server
     /// <param name="aSession"></param>
     public Lock CreateLock(AwsServerSession aSession)
     {
-      var lock_entry = new Lock
+      return new Lock
       {
         DateAquired = DateTime.UtcNow,
         IdLocker = aSession.User.Guid,
@@ -345,7 +345,6 @@ namespace Elravo.Server.Server
         IdProject = aSession.CurrentProject.Guid,
         MachineName = aSession.MachineName
       };
-      return lock_entry;
     }
 
     public Lock CreateLock(AwsServerSession aSession, Guid aPartitionGuid)
@@ -380,17 +379,17 @@ namespace Elravo.Server.Server
     /// <summary>
     /// Finds the persistent lock of a partition in a project.
     /// </summary>
-    /// <param name="aProject"></param>
+    /// <param name="aProjectGuid"></param>
     /// <param name="aPartition"></param>
     /// <returns></returns>
-    public Lock FindLockForPartition(Guid aProject, Guid aPartition)
+    public Lock FindLockForPartition(Guid aProjectGuid, Guid aPartition)
     {
       lock (mLockLock)
       {
         Lock res = null;
 
         LockList l = null;
-        if (mCurrentLocks.TryGetValue(aProject, out l))
+        if (mCurrentLocks.TryGetValue(aProjectGuid, out l))
         {
           l.TryGetValue(aPartition, out res);
         }
@@ -434,15 +433,15 @@ namespace Elravo.Server.Server
     /// For unlocking multiple locks via a string formated list.
     /// </summary>
     /// <param name="aProjectGuid"></param>
-    /// <param name="aParitionList"></param>
-    public void RemoveLocks(Guid aProjectGuid, string aParitionList)
+    /// <param name="aPartitionList"></param>
+    public void RemoveLocks(Guid aProjectGuid, string aPartitionList)
     {
-      if (String.IsNullOrEmpty(aParitionList))
+      if (String.IsNullOrEmpty(aPartitionList))
       {
         return;
       }
       var guidlist = new List<Guid>();
-      var list = aParitionList.SplitAndTrim(";");
+      var list = aPartitionList.SplitAndTrim(";");
       foreach (var x in list)
       {
         guidlist.Add(new Guid(x));
@@ -454,10 +453,10 @@ namespace Elravo.Server.Server
     /// To unlocking multiple locks with a list of partition guids.
     /// </summary>
     /// <param name="aProjectGuid"></param>
-    /// <param name="aParitions"></param>
-    public void RemoveLocks(Guid aProjectGuid, List<Guid> aParitions)
+    /// <param name="aPartitions"></param>
+    public void RemoveLocks(Guid aProjectGuid, List<Guid> aPartitions)
     {
-      if (aParitions == null || aParitions.Count == 0)
+      if (aPartitions == null || aPartitions.Count == 0)
       {
         return;
       }
@@ -469,7 +468,7 @@ namespace Elravo.Server.Server
         if (mCurrentLocks.TryGetValue(aProjectGuid, out l))
         {
           Lock lockEntry;
-          foreach (var x in aParitions)
+          foreach (var x in aPartitions)
           {
             if (l.TryGetValue(x, out lockEntry))
             {

@@ -24,14 +24,14 @@ namespace Elravo.Server.Server
     {
       Aws = aAws;
       mFilename = CommandLineParams.GetSwitchValue("mm.filename", "MaintenanceMessage.xml");
-      var interval = CommandLineParams.GetSwitchValue("mm.interval", "10");
-      int intervall;
-      if (!Int32.TryParse(interval, NumberStyles.Integer, CultureInfo.InvariantCulture, out intervall))
+      var intervalText = CommandLineParams.GetSwitchValue("mm.interval", "10");
+      int intervalMinutes;
+      if (!Int32.TryParse(intervalText, NumberStyles.Integer, CultureInfo.InvariantCulture, out intervalMinutes))
       {
-        intervall = 10;
+        intervalMinutes = 10;
       }
       //limit to 1 minute - 5 hours
-      Intervall = Math.Max(1, Math.Min(intervall, 300)) * 60;    
+      Intervall = Math.Max(1, Math.Min(intervalMinutes, 300)) * 60;    
 
       var searchPath = CommandLineParams.GetSwitchValue("mm.searchpaths", Aws.Database.DataBasePath);
       var split = searchPath.SplitAndTrim("" + Path.PathSeparator, TrimmingType.Overall, CleanupType.Duplicates);

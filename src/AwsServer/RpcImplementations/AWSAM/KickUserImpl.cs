@@ -18,14 +18,14 @@ namespace Elravo.Server.Server.RpcImplementations.AWSAM
         {
             if (aUserSessions != null && aUserSessions.Count > 0)
             {
-                var mgs = new ClientNotifyEventMessage(Processor)
+                var msg = new ClientNotifyEventMessage(Processor)
                 {
                     EventType = ClientNotificationEventType.UserLogoutKicked,
                     UserName = aUser.ToString(),
                 };
 
                 var conIds = aUserSessions.Select((s) => s.ConnectionId).ToList();
-                Processor.MessageSender.BroadcastMessage(mgs, conIds);
+                Processor.MessageSender.BroadcastMessage(msg, conIds);
                 Aws.ProjectsChanged(Context, System.Guid.Empty, conIds);
             }
 
