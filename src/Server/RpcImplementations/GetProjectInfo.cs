@@ -1,6 +1,5 @@
 using Elravo.Comm;
 using Elravo.Comm.Message;
-using Elravo.Comm.Processors;
 using Elravo.Comm.Rpc;
 using Elravo.Server.Shared;
 using Elravo.Server.Shared.Rows;
@@ -29,7 +28,6 @@ namespace Elravo.Server.Server.RpcImplementations
         protected override MessageBase DoWork()
         {
             AwsServerSession lTargetSession = Context.Session as AwsServerSession;
-            IProcessor lProcessor = Context.Processor;
 
             GetProjectInfoMessage lMessage = Context.Message as GetProjectInfoMessage;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Elravo.Comm;
 using Elravo.Comm.Rpc;
 using Elravo.Comm.Message;
-using Elravo.Comm.Processors;
 using Elravo.Server.Shared;
 using Elravo.Server.Shared.Rows;
 using Elravo.Server.Shared.Messages;
@@ -81,7 +80,6 @@ namespace Elravo.Server.Server.RpcImplementations
         protected override MessageBase DoWork()
         {
             AwsServerSession lTargetSession = Context.Session as AwsServerSession;
-            IProcessor lProcessor = Context.Processor;
 
             if (!lTargetSession.IsAuthenticated)
             {

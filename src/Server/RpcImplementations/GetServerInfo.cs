@@ -54,7 +54,7 @@ namespace Elravo.Server.Server.RpcImplementations
             ServerInfo lInfo = Aws.Database.FindRowByPrimaryKey<ServerInfo>(
                 "ServerInfo", ServerInfo.ServerInfoGuid);
 
-            if (lInfo.DbSchemaVersion != 19)
+            if (lInfo.DbSchemaVersion != ServerInfo.CurrentDbSchemaVersion)
             {
                 // This state/error is not expected and points to a server problem
                 throw new AbortProcessingException(RpcStatusCodes.ServerFail);

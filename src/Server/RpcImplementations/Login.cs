@@ -193,7 +193,6 @@ namespace Elravo.Server.Server.RpcImplementations
                 }
 
                 {
-                    ClientNotifyEventMessage lNotification;
                     try
                     {
                         // notify other users
@@ -202,8 +201,7 @@ namespace Elravo.Server.Server.RpcImplementations
                         lMessageToSend.UserName = lCheckUser.DisplayName;
                         lMessageToSend.GuidRef = lCheckUser.Guid;
                         {
-                            lNotification = lMessageToSend;
-                            Aws.BroadcastToAllButMe(Context, lNotification);
+                            Aws.BroadcastToAllButMe(Context, lMessageToSend);
                         }
 
                         // log the login event

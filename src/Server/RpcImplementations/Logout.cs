@@ -23,8 +23,7 @@ namespace Elravo.Server.Server.RpcImplementations
             // close any project/session regardless of what project the client has open
 
             // Include requests from a client, which hasn't opened any project
-            CloseProjectImpl lDummyProjectAway = new CloseProjectImpl(this);
-            lDummyProjectAway.IncludePayload();
+            new CloseProjectImpl(this).IncludePayload();
 
             if (Session.User != null)
             {

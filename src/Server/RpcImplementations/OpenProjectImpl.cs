@@ -54,10 +54,10 @@ namespace Elravo.Server.Server.RpcImplementations
                 
             
                 int lNumberOfUsers = lProject.UsersCurrentlyWorking;
-                bool lNeedsCleanup;
-                List<Lock> lLocks = GetCleanedProjectLocks(lProject, out lNeedsCleanup);
+                bool lPartInfoAvailable;
+                List<Lock> lLocks = GetCleanedProjectLocks(lProject, out lPartInfoAvailable);
                 
-                if(lNeedsCleanup == false && lMessage.OpenExclusive == false && lIgnoreBpo == false)
+                if(lPartInfoAvailable == false && lMessage.OpenExclusive == false && lIgnoreBpo == false)
                 {
                     throw new AbortProcessingException(RpcStatusCodes.NeedExclusiveModeToCleanup, "no partinfo found");
                 }          
@@ -115,7 +115,7 @@ namespace Elravo.Server.Server.RpcImplementations
                 mPayload.ContentFrags.Add(new ItemList<Lock>(lLocks, "Locks"));
                 long lMaxId = Aws.Database.GetMaxIdForClient(Session.ClientId);
                 AwsPropertyDictionary lMetaInfo = new AwsPropertyDictionary { new PropertyValue("MaxId", lMaxId)};
-                if (lNeedsCleanup == true)
+                if (lPartInfoAvailable == true)
                 {
                     AwsPartitionInfo lPartInfo = Aws.GetPartitioningInfo(lProject.Guid);
                     lMetaInfo.Add(new PropertyValue("PartInfo", lPartInfo.ToBytes()));

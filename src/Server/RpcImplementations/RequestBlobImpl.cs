@@ -15,7 +15,6 @@ namespace Elravo.Server.Server.RpcImplementations
         protected override MessageBase DoWork()
         {
             RequestBlobMessage lMessage = mContext.Message as RequestBlobMessage;
-            AwsServerSession lSession = Context.Session as AwsServerSession;
             ServerAwsProcessor lProcessor = Context.Processor as ServerAwsProcessor;
             Blob lBlob = lProcessor.Database.FindRowByPrimaryKey<Blob>("Blobs", lMessage.Guid);
             BlobDataMessage lAnswer = new BlobDataMessage(lProcessor);

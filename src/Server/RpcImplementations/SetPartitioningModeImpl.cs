@@ -542,18 +542,18 @@ namespace Elravo.Server.Server.RpcImplementations
         #region Protected Functions
         protected override MessageBase DoWork()
         {
-            var givenLock = Context.CommandMessage as CommitPartitionLockMessage;
-            if (givenLock == null || Session == null)
+            var message = Context.CommandMessage as CommitPartitionLockMessage;
+            if (message == null || Session == null)
             {
                 throw new AbortProcessingException(RpcStatusCodes.MandatoryParameterMissing, "wrong message or missing session");
             }
 
-            if (Session.CurrentProject.Guid != givenLock.ProjectGuid)
+            if (Session.CurrentProject.Guid != message.ProjectGuid)
             {
                 throw new AbortProcessingException(RpcStatusCodes.DataInconsistent, "wrong project");
             }
 
-            var lockToCommit = Aws.LockManager.CreateLock(Session, givenLock.PartitionGuid, givenLock.LockGuid);
+            var lockToCommit = Aws.LockManager.CreateLock(Session, message.PartitionGuid, message.LockGuid);
             Aws.LockManager.CommitPartitionLock(Session.CurrentProject, lockToCommit);
 
             var notification = new PartitionStateNotificationMessage(Aws)
