@@ -775,13 +775,13 @@ namespace Elravo.Server.Server.Database
 		{
 			// emergency password reset
 			ApplicationManifest appManifest = ApplicationManifest.Instance;
-			string tempFile = appManifest.BasePath + "ResetAWSPw.req";
-			if (File.Exists(tempFile))
+			string resetRequestFile = appManifest.BasePath + "ResetAWSPw.req";
+			if (File.Exists(resetRequestFile))
 			{
 				// reset the password to the default
 				LogEvent(ServerEventType.AdminPwReset, null, null, "Password of 'ServerAdmin' was reset to default", null);
 				ChangeRowValue(TblUsers, User.PasswordProperty, "d5dd24cca3b03d2e79e0db9eb57e90c5a243bb5d", User.GuidProperty, User.ServerAdminGuid, null);
-				File.Delete(tempFile);
+				File.Delete(resetRequestFile);
 			}
 		}
 
@@ -789,15 +789,15 @@ namespace Elravo.Server.Server.Database
 		{
 			// check for startup.sql batch
 			ApplicationManifest appManifest = ApplicationManifest.Instance;
-			string tempFile = appManifest.BasePath + "Startup.sql";
-			if (!File.Exists(tempFile))
+			string batchFile = appManifest.BasePath + "Startup.sql";
+			if (!File.Exists(batchFile))
 			{
 				return;
 			}
 			try
 			{
 				var lines =
-					new List<string>(StringUtils.NormalizeNewLines(FileUtils.LoadTextFile(tempFile)).SplitAndTrim("\r\n"));
+					new List<string>(StringUtils.NormalizeNewLines(FileUtils.LoadTextFile(batchFile)).SplitAndTrim("\r\n"));
 				if (lines.Count > 2)
 				{
 					var firstRow = lines[0];
@@ -816,7 +816,7 @@ namespace Elravo.Server.Server.Database
 						appManifest.Logger.Attention("Executing custom SQL batch");
 						this.ExecuteBatch(sql);
 						LogEvent(ServerEventType.SqlBatch, null, null, "Executed a custom SQL batch", sql);
-						File.Delete(tempFile);
+						File.Delete(batchFile);
 						ApplicationManifest.GetLogger().Info("successfully executed startup.sql");
 					}
 				}

@@ -22,14 +22,14 @@ namespace Elravo.Server.Server.Database
 
         public static List<Dictionary<string,object>> ReadAllFromDbReader(DbDataReader aReader)
         {
-            var lActiveRows = new List<Dictionary<string, object>>();
+            var lRows = new List<Dictionary<string, object>>();
             while (aReader.Read())
             {
                 var lRow = ReadFromDbReader(aReader);
-                lActiveRows.Add(lRow);
+                lRows.Add(lRow);
             }
 
-            return lActiveRows;
+            return lRows;
         }
 
         private static void SetRowValue(IRow aRow, string aColName, object aValue)

@@ -227,7 +227,7 @@ namespace Elravo.Server.Server.Database
 			// ok, some initial setup required...
 			Logger.Trace("Setting up schema");
 
-			// ConfigDef: apply internal schema definition
+			// apply internal schema definition
 			string cmdBatch = Resources.SchemaInit_sql;
 			cmdBatch = cmdBatch + "\r\nINSERT INTO ServerInfo (Guid, DisplayName, DbSchemaVersion ) VALUES ( 'D3318C0D-E832-486e-8398-EF67051B3084', 'AWS Server Database V1.0', " + ServerInfo.CurrentDbSchemaVersion + " );";
 
@@ -254,8 +254,7 @@ namespace Elravo.Server.Server.Database
 
 			lock (this.GetLockObject())
 			{
-				int result = aCommand.ExecuteNonQuery();
-				return result;
+				return aCommand.ExecuteNonQuery();
 			}
 		}
 
@@ -276,8 +275,7 @@ namespace Elravo.Server.Server.Database
 
 			lock (this.GetLockObject())
 			{
-				int result = Convert.ToInt32(aCommand.ExecuteScalar());
-				return result;
+				return Convert.ToInt32(aCommand.ExecuteScalar());
 			}
 		}
 
@@ -513,9 +511,7 @@ namespace Elravo.Server.Server.Database
 				cmdText = cmdText + " WHERE IdProject=" + this.QuotedEscapeSql(aPrj.Guid.ToString());
 			}
 
-			List<Lock> list = this.SelectRows<Lock>(cmdText);
-
-			return list;
+			return this.SelectRows<Lock>(cmdText);
 		}
 
 
@@ -779,8 +775,7 @@ namespace Elravo.Server.Server.Database
 
 				using (DbDataReader rdr = cmd.ExecuteReader())
 				{
-					List<Dictionary<string, object>> rows = DbHelper.ReadAllFromDbReader(rdr);
-					return rows;
+					return DbHelper.ReadAllFromDbReader(rdr);
 				}
 			}
 		}
@@ -879,7 +874,7 @@ namespace Elravo.Server.Server.Database
 			return this.ExecuteNonQuery(string.Format("DELETE FROM {0} WHERE Guid={1}", aTableName, this.QuotedEscapeSql(aId.ToString())), aTransaction);
 		}
 
-		protected override int DeleteRowsByPrimaryKey(string aTableName, List<Guid> aKeys, DbTransaction aTranaction)
+		protected override int DeleteRowsByPrimaryKey(string aTableName, List<Guid> aKeys, DbTransaction aTrans)
 		{
 			// Insert GUIDs
 			string insertGUIDs;
@@ -900,7 +895,7 @@ namespace Elravo.Server.Server.Database
 			// execute command
 			return this.ExecuteNonQuery(
 				string.Format("DELETE FROM {0} WHERE Guid IN ({1})", aTableName, insertGUIDs),
-				aTranaction);
+				aTrans);
 		}
 
 		protected override int DeleteRowsByForeignKey(string aTableName, PropertyInfoEx aColumn, Guid aKey, DbTransaction aTransaction)
@@ -908,7 +903,7 @@ namespace Elravo.Server.Server.Database
 			return this.ExecuteNonQuery(string.Format("DELETE FROM {0} WHERE {1} = {2}", aTableName, aColumn.PropertyInfo.Name, this.QuotedEscapeSql(aKey.ToString())), aTransaction);
 		}
 
-		protected override int ChangeRowValue(string aTableName, PropertyInfoEx aSetColumn, object aSetValue, PropertyInfoEx aCheckColumn, object aCheckValue, DbTransaction aTranaction)
+		protected override int ChangeRowValue(string aTableName, PropertyInfoEx aSetColumn, object aSetValue, PropertyInfoEx aCheckColumn, object aCheckValue, DbTransaction aTrans)
 		{
 			using (SQLiteCommand cmd = this.mConnection.CreateCommand())
 			{
@@ -930,7 +925,7 @@ namespace Elravo.Server.Server.Database
 
 				this.BindParamValues(cmd, Guid.Empty, values);
 
-				return this.ExecuteNonQuery(cmd, aTranaction);
+				return this.ExecuteNonQuery(cmd, aTrans);
 			}
 		}
 
@@ -1363,7 +1358,7 @@ namespace Elravo.Server.Server.Database
 			{
 			}
 
-			return (long)-1;
+			return -1;
 		}
 
 		private void GetNextClientId()
@@ -1401,17 +1396,17 @@ namespace Elravo.Server.Server.Database
 					int nextSerial = 0;
 					if (rdr.Read())
 					{
-						id = Convert.ToInt32(rdr.GetInt32(0));
-						nextSerial = Convert.ToInt32(rdr.GetInt32(1));
+						id = rdr.GetInt32(0);
+						nextSerial = rdr.GetInt32(1);
 
 						long hId = 0;
 						if (!rdr.IsDBNull(2))
 						{
-							hId = Convert.ToInt64(rdr.GetInt64(2));
+							hId = rdr.GetInt64(2);
 						}
 
 						// check for valid high id
-						if (hId < (long)4160749568)
+						if (hId < 4160749568)
 						{
 							update = string.Format("UPDATE KnownClients SET LastUsed={0} WHERE ID={1}", DateTime.UtcNow.Ticks, id);
 							this.ExecuteNonQuery(update);
@@ -1758,12 +1753,12 @@ namespace Elravo.Server.Server.Database
 		}
 
 		// no DB changes since last version
-		private int Upgrade15ToCurrent(DbTransaction aTransaction, int aCurrentVersion)
+		private int Upgrade15ToCurrent(DbTransaction aTransaction, int aTargetVersion)
 		{
-            string batch = this.AddServerInfoUpdate(null, aCurrentVersion);
+            string batch = this.AddServerInfoUpdate(null, aTargetVersion);
 
 			this.ExecuteBatch(this.mConnection, batch, aTransaction);
-			return aCurrentVersion; // return, in case intermediate steps are between
+			return aTargetVersion; // return, in case intermediate steps are between
 		}
 	}
 }
