@@ -265,11 +265,11 @@ namespace Elravo.Server.Server
         }
 
         /// <summary>
-        /// The sessions (but aExcept) for which aFilter(session, aContext) holds.
+        /// The sessions (but aExcept) for which aFilter(session, aFilterArgument) holds.
         /// </summary>
-        public List<AwsServerSession> GetFilteredSessionList(Func<AwsServerSession, object, bool> aFilter, object aContext, AwsServerSession aExcept, bool aLoggedInOnly)
+        public List<AwsServerSession> GetFilteredSessionList(Func<AwsServerSession, object, bool> aFilter, object aFilterArgument, AwsServerSession aExcept, bool aLoggedInOnly)
         {
-            return GetSessions(aLoggedInOnly).FindAll(s => s != aExcept && aFilter(s, aContext));
+            return GetSessions(aLoggedInOnly).FindAll(s => s != aExcept && aFilter(s, aFilterArgument));
         }
 
         /// <summary>

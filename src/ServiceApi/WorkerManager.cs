@@ -75,8 +75,7 @@ namespace Elravo.ServiceApi
                     continue;
                 }
 
-                var lCurrent = lEntry;
-                lEntry.Thread = new Thread(() => RunWorker(lCurrent, aLogger))
+                lEntry.Thread = new Thread(() => RunWorker(lEntry, aLogger))
                 {
                     IsBackground = true,
                     Name = lWorker.Name

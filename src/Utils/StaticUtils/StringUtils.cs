@@ -47,7 +47,7 @@ namespace Elravo.Utils.StaticUtils
         /// <summary>
         /// Splits the text at each occurrence of the separator string, trims the parts and cleans up the result.
         /// </summary>
-        public static string[] SplitAndTrim(this string aText, string aSeparators, TrimmingType aTrim = TrimmingType.Both, CleanupType aCleanup = CleanupType.RemoveEmptyEntries)
+        public static string[] SplitAndTrim(this string aText, string aSeparator, TrimmingType aTrim = TrimmingType.Both, CleanupType aCleanup = CleanupType.RemoveEmptyEntries)
         {
             if (aText == null)
             {
@@ -55,13 +55,13 @@ namespace Elravo.Utils.StaticUtils
             }
 
             string[] lParts;
-            if (string.IsNullOrEmpty(aSeparators))
+            if (string.IsNullOrEmpty(aSeparator))
             {
                 lParts = new[] { aText };
             }
             else
             {
-                lParts = aText.Split(new[] { aSeparators }, StringSplitOptions.None);
+                lParts = aText.Split(new[] { aSeparator }, StringSplitOptions.None);
             }
 
             var lResult = new List<string>(lParts.Length);
