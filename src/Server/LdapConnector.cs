@@ -186,7 +186,8 @@ namespace Elravo.Server.Server
         var xrs = new XmlReaderSettings() { IgnoreComments = false, IgnoreWhitespace = false };
         var qml = QmlDocument.CreateFromFile(mConfigFilename, xrs);
 
-        ReloadConfig(qml);
+        if (!ReloadConfig(qml))
+          throw new XmlException("Root element is not LDAPSettings");
         ConfigChanged = false;
         mLogger.Info("LDAP Connector configuration loaded");
         return true;
@@ -355,7 +356,7 @@ namespace Elravo.Server.Server
 
       try
       {
-        var checkEntry = new DirectoryEntry(mDomainPath, aAccountName, aPassword);
+        using var checkEntry = new DirectoryEntry(mDomainPath, aAccountName, aPassword);
         var o = checkEntry.NativeObject;
         return true;
       }
@@ -405,7 +406,7 @@ namespace Elravo.Server.Server
 
       mDirectory = CreateEntry(mServerPath + aSearchRoot);
 
-      var ds = new DirectorySearcher(mDirectory, aFilter) { SearchScope = aScope };
+      using var ds = new DirectorySearcher(mDirectory, aFilter) { SearchScope = aScope };
       ds.PropertiesToLoad.AddRange(aPropsToLoad.ToArray());
       return ds.FindAll();
     }
@@ -417,7 +418,7 @@ namespace Elravo.Server.Server
 
       mDirectory = CreateEntry(mServerPath + aEntryName);
 
-      var ds = new DirectorySearcher(mDirectory);
+      using var ds = new DirectorySearcher(mDirectory);
       ds.PropertiesToLoad.AddRange(aPropsToLoad);
       ds.SearchScope = SearchScope.Base;
 

@@ -8,7 +8,7 @@ namespace System.DirectoryServices
     /// <summary>
     /// A path into the directory ("LDAP://server/DC=example,DC=com") plus the credentials to bind with.
     /// </summary>
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private readonly string mPath;
         private readonly string mUserName;
@@ -41,6 +41,11 @@ namespace System.DirectoryServices
         public void Close()
         {
             // nothing is held open: each bind reads the LDIF file anew
+        }
+
+        public void Dispose()
+        {
+            Close();
         }
 
         /// <summary>

@@ -16,7 +16,7 @@ namespace System.DirectoryServices
     /// <summary>
     /// Evaluates an LDAP filter over the entries of the LDIF directory in the scope of the search root.
     /// </summary>
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private readonly DirectoryEntry mSearchRoot;
         private readonly string mFilter;
@@ -46,6 +46,11 @@ namespace System.DirectoryServices
         public SearchResult FindOne()
         {
             return Search().FirstOrDefault();
+        }
+
+        public void Dispose()
+        {
+            // the search root is the caller's, and a search holds nothing open
         }
 
         private IEnumerable<SearchResult> Search()

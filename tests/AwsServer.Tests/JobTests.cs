@@ -279,11 +279,14 @@ namespace AwsServer.Tests
         }
 
         [Fact]
-        public void Version15DatabaseIsUpgradedAtStart()
+        public void Version14DatabaseIsUpgradedAtStart()
         {
-            using (var lServer = StartOnDatabase("UPDATE ServerInfo SET DbSchemaVersion=15;", "-dumpserverlog"))
+            using (var lServer = StartOnDatabase("DROP INDEX PrimaryRights_Project;\nDROP INDEX Projects_Active;\nUPDATE ServerInfo SET DbSchemaVersion=14;", "-dumpserverlog", "-db.cache_size=4000"))
             {
                 Assert.Equal(19, lServer.Aws.Database.FindRowByPrimaryKey<ServerInfo>("ServerInfo", ServerInfo.ServerInfoGuid).DbSchemaVersion);
+                Assert.Equal(1, lServer.Aws.Database.CountEntries("sqlite_master WHERE name='PrimaryRights_Project' AND tbl_name='PrimaryRights'", false));
+                Assert.Equal(1, lServer.Aws.Database.CountEntries("sqlite_master WHERE name='Projects_Active' AND tbl_name='Projects'", false));
+                Assert.Equal(1, lServer.Aws.Database.CountEntries("pragma_cache_size WHERE cache_size=4000", false));
                 lServer.Login().Dispose();
                 string lLog = File.ReadAllText(ApplicationManifest.Instance.LogPath + "ServerLog.csv");
                 Assert.Contains("DbMigrationStarted", lLog);

@@ -110,6 +110,9 @@ namespace AwsServer.Tests
                 Assert.Equal(new[] { LicenseGlobals.DraftViewerGuid }, lServer.Aws.Database.FindUserLicenses(Find(lServer, "bo")));
                 Assert.Null(Find(lServer, "carl"));
                 Assert.Null(Find(lServer, "dora"));
+
+                File.WriteAllText(mSettingsFile, cSettings.Replace("LDAPSettings>", "Settings>"));
+                Assert.False(lServer.Aws.LdapConnector.ReloadConfig());
             }
         }
 

@@ -174,6 +174,9 @@ namespace AwsServer.Tests
             Assert.Equal(nameof(BlobState.AccessDenied), lBlob(mVera, mP, null).Attributes["State"]);
             Is(RpcStatusCodes.AccessDenied, Open(mVera));
             Assert.Equal(nameof(BlobState.NotFound), lBlob(mVera, Guid.NewGuid(), null).Attributes["State"]);
+
+            mServer.Aws.Database.DeleteRow(new Blob { Guid = lStored.IdProjectIcon });
+            Ok(Open(mBob));
         }
 
         [Fact]
@@ -187,6 +190,7 @@ namespace AwsServer.Tests
             Assert.Equal(mP.ToString(), Ok(lInfo(mBob)).Fragment("Project").Attributes["Guid"]);
             Is(RpcStatusCodes.InvalidState, lInfo(mAlice));
             TestClient lAdmin = mServer.Login();
+            Is(RpcStatusCodes.AccessDenied, Update(lAdmin, new Project { Guid = mP }, ProjectUpdateMode.PublishingTimestampOnly));
             Assert.Equal("P", Ok(lInfo(lAdmin)).Fragment("Project").Attributes["DisplayName"]);
 
             Ok(mAlice.Call("RelayClientNotification", new ClientNotifyEventMessage { EventType = ClientNotificationEventType.BuildStructureAvailable }));
@@ -272,6 +276,11 @@ namespace AwsServer.Tests
             Assert.Equal(Convert.ToBase64String(PartData(A, B)), lOpened.Property("PartInfo").Attributes["ValueBlob"]);
             Assert.Empty(lOpened.Fragment("Locks").Elements);
             Guid lLock = Claim(mBob, A);
+            mServer.Aws.Database.UpdateBlob(new byte[] { 1 }, BlobType.PartitionInfo, mP, null);
+            mServer.Aws.SetPartitioningInfo(mP, null);
+            Is(RpcStatusCodes.NeedExclusiveModeToCleanup, Open(mAlice));
+            Assert.NotNull(LockOf(A));
+            mServer.Aws.Database.UpdateBlob(PartData(A, B), BlobType.PartitionInfo, mP, null);
             lRefused = Is(RpcStatusCodes.CantOpenExclusive, Open(mAlice, true));
             Assert.Equal("rc_lou", lRefused.Tag("Reason"));
             Assert.Equal("1", lRefused.Tag("#Locks"));
@@ -292,6 +301,7 @@ namespace AwsServer.Tests
             Assert.Equal(lLock.ToString(), lConflict.Node.Element("Payload").Elements.ElementAt(1).Attributes["Guid"]);
             Ok(mAlice.Call("CommitPartitionLock", new CommitPartitionLockMessage { ProjectGuid = mP, PartitionGuid = A, LockGuid = lLock }));
             Assert.Equal(lLock.ToString(), Event(mBob, "PartitionStateNotificationMessage", "LockObtained").Element("Lock").Attributes["Guid"]);
+            Assert.Same(LockOf(A), mServer.Aws.LockManager.GetLock(lLock));
             Is(RpcStatusCodes.LocksPresent, Begin(mBob, A));
             Ok(mAlice.Call("PublishPartition", new PublishPartitionMessage { ProjectGuid = mP, PartitionGuid = A, HasChanges = true }));
             Assert.Equal("true", Event(mBob, "PartitionStateNotificationMessage", "Commit").Attributes["HasChanges"]);
@@ -313,6 +323,8 @@ namespace AwsServer.Tests
             Ok(Close(mVera));
             Assert.Empty(Ok(Open(mVera)).Fragment("Locks").Elements);
             Assert.Null(LockOf(C));
+            mServer.Aws.Database.DeleteRow(mServer.Aws.Database.FindPrimaryRight(mVeraUser, Row()));
+            Is(RpcStatusCodes.AccessDenied, Begin(mVera, A));
         }
 
         [Fact]
@@ -397,6 +409,9 @@ namespace AwsServer.Tests
             Ok(Open(mBob));
             Ok(Close(mBob));
 
+            mServer.Aws.Database.ExecuteBatch("CREATE TRIGGER Failing BEFORE UPDATE ON Projects BEGIN SELECT RAISE(ABORT, 'disk full'); END;");
+            Is(RpcStatusCodes.DatabaseException, lConclude(lInitiate(mAlice, false).Fragment("Token").Attributes["Value"], true, null));
+            mServer.Aws.Database.ExecuteBatch("DROP TRIGGER Failing;");
             Ok(lConclude(lInitiate(mAlice, false).Fragment("Token").Attributes["Value"], true, null));
             Assert.Empty(mServer.Aws.LockManager.GetLocks(mP));
             Assert.Empty(mServer.Aws.Database.GetLocks(Row()));

@@ -152,6 +152,9 @@ namespace AwsServer.Tests
                 Reply lTaken = lAdmin.Call("UpdateUser", new UpdateUserMessage { User = lNew, CreateNew = true });
                 Assert.Equal(RpcStatusCodes.CantCreateUser, lTaken.Status);
                 Assert.Equal("rc_uau", lTaken.Tag("Reason"));
+                lServer.Aws.Database.ExecuteBatch("CREATE TRIGGER Failing BEFORE INSERT ON UserLicenses BEGIN SELECT RAISE(ABORT, 'disk full'); END;");
+                lTaken = lAdmin.Call("UpdateUser", new UpdateUserMessage { User = new User { DisplayName = "Erin", Active = true, Licenses = sMultiUser }, CreateNew = true });
+                Assert.Equal(RpcStatusCodes.DatabaseException, lTaken.Status);
 
                 var lGuid = new Guid(lCreated.Fragment("User").Attributes["Guid"]);
                 var lChange = new User { Guid = lGuid, LoginName = "Caroline", DisplayName = "Caroline", EMail = "carol@example.org" };

@@ -39,7 +39,7 @@ namespace Elravo.Server.Server.RpcImplementations
                 throw new AbortProcessingException(RpcStatusCodes.InvalidState, "not allowed in excl mode");
 
             PrimaryRight primaryRight = Aws.Database.FindPrimaryRight(Session.User, project);
-            if (primaryRight.RightLevel < RightLevel.User)
+            if (primaryRight == null || primaryRight.RightLevel < RightLevel.User)
                 throw new AbortProcessingException(RpcStatusCodes.AccessDenied, "not worker or admin");
 
             var partInfo = Aws.GetPartitioningInfo(request.ProjectId);

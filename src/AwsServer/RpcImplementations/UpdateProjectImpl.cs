@@ -63,7 +63,7 @@ namespace Elravo.Server.Server.RpcImplementations
         {
             // only project admins are allowed to change project properties
             PrimaryRight lPrimaryRight = Aws.Database.FindPrimaryRight( Session.User, aNewProjectInfo );
-            if ( lPrimaryRight.RightLevel != RightLevel.RW )
+            if ( lPrimaryRight == null || lPrimaryRight.RightLevel != RightLevel.RW )
             {
                 throw new AbortProcessingException( RpcStatusCodes.AccessDenied, "Only allowed for project admins" );
             }

@@ -69,11 +69,9 @@ namespace Elravo.Server.Server.RpcImplementations
             {
                 Aws.Database.CreateUser( aUser, lRequestedLicenses.ToArray() );
             }
-            catch ( Exception )
+            catch ( Exception lException )
             {
-                mEnvelope.StatusCode = RpcStatusCodes.CantCreateUser;
-                mEnvelope.ErrorTags[ "Reason" ] = "rc_nmul"; // "no matching license left"
-                return;
+                throw new AbortProcessingException( RpcStatusCodes.DatabaseException, lException.ToString() );
             }
 
             // reload the user data so that we have the license

@@ -172,7 +172,7 @@ namespace Elravo.Server.Server
         }
         else
         {
-          Logger.Warning("Tried to commit a lock that was not on the reservation list (Even the projects lock list was not present). Commiting any way.\r\nProject: '{0}' \r\nPartition: {1}", aProjectName ?? aProjectGuid.ToString(), aProjectGuid);
+          Logger.Warning("Tried to commit a lock that was not on the reservation list (Even the projects lock list was not present). Commiting any way.\r\nProject: '{0}' \r\nPartition: {1}", aProjectName ?? aProjectGuid.ToString(), aLock.Partition);
         }
 
         //can only be null if the lock was newly created here in the LockManager
@@ -201,6 +201,11 @@ namespace Elravo.Server.Server
         }
 
         currentList[aLock.Partition] = aLock;
+        if (reservation != null)
+        {
+          mAllLocks.Remove(reservation.Guid);
+        }
+        mAllLocks[aLock.Guid] = aLock;
 
         //there can't be a dangling reservation, as we don't want to keep a lock by a user who disconnected (without unlocking first)
         if (l != null)

@@ -125,6 +125,10 @@ namespace Elravo.Server.Server
           {
             Aws.SetPartitioningInfo(aProject.Guid, pinfo);
           }
+          else
+          {
+            pinfo = null;
+          }
         }
       }
 

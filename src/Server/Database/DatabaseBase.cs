@@ -166,7 +166,7 @@ namespace Elravo.Server.Server.Database
 	    public User FindUser(Guid aUserGuid, bool aIncludeLicenses)
 		{
 			User usr = FindRowByPrimaryKey<User>(aUserGuid);
-			if (usr != null)
+			if (usr != null && aIncludeLicenses)
 			{
 				usr.SetLicenseGuids(FindUserLicenses(usr));
 			}

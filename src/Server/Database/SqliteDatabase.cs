@@ -85,7 +85,7 @@ namespace Elravo.Server.Server.Database
 
 		private bool IsTablePresent(string aTableName)
 		{
-			SQLiteCommand cmd = new SQLiteCommand(this.mConnection);
+			using SQLiteCommand cmd = new SQLiteCommand(this.mConnection);
 			cmd.CommandText = string.Format("SELECT * FROM {0} LIMIT 0,1", aTableName);
 
 			try
@@ -193,6 +193,7 @@ namespace Elravo.Server.Server.Database
 				}
 				catch
 				{
+					sinfo = null;
 				}
 
 				if (sinfo == null)
@@ -326,7 +327,7 @@ namespace Elravo.Server.Server.Database
 						this.mConnection.SetPassword(SqliteDatabase.PwToCheck[pwIndex]);
 						this.mConnection.Open();
 
-						SQLiteCommand cmd = new SQLiteCommand(this.mConnection);
+						using SQLiteCommand cmd = new SQLiteCommand(this.mConnection);
 						cmd.CommandText = "SELECT * FROM ServerInfo  LIMIT 0,1"; // issue a real statement to detect wrong password
 
 						using (var rdr = cmd.ExecuteReader())
@@ -392,7 +393,7 @@ namespace Elravo.Server.Server.Database
 						this.ExecuteNonQuery("PRAGMA synchronous = OFF");
 					}
 
-					int cacheSize = Math.Max(SqliteDatabase.DefaultPageCount, Math.Min(SqliteDatabase.DefaultPageCount, CommandLineParams.GetSwitchValueInt("db.cache_size", SqliteDatabase.DefaultPageCount)));
+					int cacheSize = Math.Max(SqliteDatabase.DefaultPageCount, CommandLineParams.GetSwitchValueInt("db.cache_size", SqliteDatabase.DefaultPageCount));
 					this.ExecuteNonQuery("PRAGMA cache_size = " + cacheSize);
 
 					return; // return after successful open
@@ -462,7 +463,10 @@ namespace Elravo.Server.Server.Database
 				if (prj.IdProjectIcon != Guid.Empty)
 				{
 					blob = this.FindRowByPrimaryKey<Blob>(prj.IdProjectIcon);
-					prj.ProjectIcon = blob.BlobData;
+					if (blob != null)
+					{
+						prj.ProjectIcon = blob.BlobData;
+					}
 				}
 			}
 		}
@@ -715,7 +719,7 @@ namespace Elravo.Server.Server.Database
 			lock (this.GetLockObject())
 			{
 				TRowType retRow = null;
-				SQLiteCommand cmd = new SQLiteCommand(aCmdText, this.mConnection);
+				using SQLiteCommand cmd = new SQLiteCommand(aCmdText, this.mConnection);
 
 				this.DumpCmd(cmd);
 
@@ -749,7 +753,7 @@ namespace Elravo.Server.Server.Database
 		{
 			lock (this.GetLockObject())
 			{
-				SQLiteCommand cmd = new SQLiteCommand(aCmdText, this.mConnection);
+				using SQLiteCommand cmd = new SQLiteCommand(aCmdText, this.mConnection);
 
 				this.DumpCmd(cmd);
 
@@ -770,7 +774,7 @@ namespace Elravo.Server.Server.Database
 		{
 			lock (this.GetLockObject())
 			{
-				SQLiteCommand cmd = new SQLiteCommand(aCmdText, this.mConnection);
+				using SQLiteCommand cmd = new SQLiteCommand(aCmdText, this.mConnection);
 				this.DumpCmd(cmd);
 
 				using (DbDataReader rdr = cmd.ExecuteReader())
@@ -844,7 +848,7 @@ namespace Elravo.Server.Server.Database
 
 				List<TRowType> retVal = new List<TRowType>();
 
-				SQLiteCommand cmd = new SQLiteCommand(aCmdText, this.mConnection);
+				using SQLiteCommand cmd = new SQLiteCommand(aCmdText, this.mConnection);
 				this.DumpCmd(cmd);
 
 				using (DbDataReader rdr = cmd.ExecuteReader())
@@ -1210,6 +1214,7 @@ namespace Elravo.Server.Server.Database
 						if (userData == null)
 						{
 							Console.WriteLine("Failed to load user list CSV");
+							return;
 						}
 
 						string[] usersLines = StringUtils.SplitAndTrim(StringUtils.NormalizeNewLines(userData), "\r\n");
@@ -1316,7 +1321,7 @@ namespace Elravo.Server.Server.Database
 
 		protected override int GetMaxUserId()
 		{
-			SQLiteCommand cmd = new SQLiteCommand(this.mConnection)
+			using SQLiteCommand cmd = new SQLiteCommand(this.mConnection)
 			{
 				CommandText = string.Format("SELECT MAX(ID) FROM {0} LIMIT 0,1", TblUsers)
 			};
@@ -1344,7 +1349,7 @@ namespace Elravo.Server.Server.Database
 		{
 			try
 			{
-				SQLiteCommand cmd = new SQLiteCommand(string.Format("SELECT HighestLocalId FROM KnownClients WHERE Id={0} AND NOT HighestLocalId IS NULL", aClientId), this.mConnection);
+				using SQLiteCommand cmd = new SQLiteCommand(string.Format("SELECT HighestLocalId FROM KnownClients WHERE Id={0} AND NOT HighestLocalId IS NULL", aClientId), this.mConnection);
 				this.DumpCmd(cmd);
 				using (DbDataReader rdr = cmd.ExecuteReader())
 				{
@@ -1365,7 +1370,7 @@ namespace Elravo.Server.Server.Database
 		{
 			if (this.mMaxClientId == 0)
 			{
-				SQLiteCommand cmd = new SQLiteCommand(this.mConnection)
+				using SQLiteCommand cmd = new SQLiteCommand(this.mConnection)
 				{
 					CommandText = string.Format("SELECT MAX(ID) FROM KnownClients LIMIT 0,1")
 				};
@@ -1387,7 +1392,7 @@ namespace Elravo.Server.Server.Database
 			lock (GetLockObject())
 			{
 				string update;
-				SQLiteCommand q = new SQLiteCommand(this.mConnection);
+				using SQLiteCommand q = new SQLiteCommand(this.mConnection);
 				q.CommandText = string.Format("SELECT Id, Serial, HighestLocalId FROM KnownClients WHERE Active=1 AND IdUser={0} AND MachineToken={1} ORDER BY Serial DESC", aUserId, this.QuotedEscapeSql(aToken));
 				this.DumpCmd(q);
 				using (DbDataReader rdr = q.ExecuteReader())
@@ -1433,7 +1438,7 @@ namespace Elravo.Server.Server.Database
 
 		public override void CopyProjectUsers(Guid aTemplateProjectGuid, Guid aTargetProjectGuid, Guid aExcludeUserGuid, DbTransaction aTrans)
 		{
-			SQLiteCommand cmd = new SQLiteCommand(string.Format("SELECT IdUser, RightLevel FROM PrimaryRights WHERE IdProject={0} AND IdUser <> {1}", this.QuotedEscapeSql(aTemplateProjectGuid.ToString()), this.QuotedEscapeSql(aExcludeUserGuid.ToString())), this.mConnection);
+			using SQLiteCommand cmd = new SQLiteCommand(string.Format("SELECT IdUser, RightLevel FROM PrimaryRights WHERE IdProject={0} AND IdUser <> {1}", this.QuotedEscapeSql(aTemplateProjectGuid.ToString()), this.QuotedEscapeSql(aExcludeUserGuid.ToString())), this.mConnection);
 			this.DumpCmd(cmd);
 
 			List<PrimaryRight> newPrimaryRights = new List<PrimaryRight>();
@@ -1533,7 +1538,7 @@ namespace Elravo.Server.Server.Database
 		{
 			try
 			{
-				SQLiteCommand cmd = new SQLiteCommand(this.mConnection)
+				using SQLiteCommand cmd = new SQLiteCommand(this.mConnection)
 				{
 					CommandText = "SELECT EventType, datetime((( Timestamp-621355968000000000) / 10000000 ), 'unixepoch') as Timestamp, IdUser, IdProject, Message, CustomData FROM [ServerEvents] ORDER BY Timestamp DESC"
 				};
@@ -1738,12 +1743,12 @@ namespace Elravo.Server.Server.Database
 
 			sb.AppendLine("CREATE UNIQUE INDEX IF NOT EXISTS Unique_Client ON KnownClients ( IdUser, MachineToken, Serial );");
 			sb.AppendLine("CREATE INDEX IF NOT EXISTS PrimaryRights_User ON PrimaryRights ( IdUser );");
-			sb.AppendLine("CREATE INDEX IF NOT EXISTS PrimaryRights_User ON PrimaryRights ( IdProject );");
+			sb.AppendLine("CREATE INDEX IF NOT EXISTS PrimaryRights_Project ON PrimaryRights ( IdProject );");
 			sb.AppendLine("CREATE INDEX IF NOT EXISTS Locks_Project ON Locks( IdProject );");
 			sb.AppendLine("CREATE INDEX IF NOT EXISTS Users_Active ON Users (Active);");
 			sb.AppendLine("CREATE INDEX IF NOT EXISTS Users_LoginName ON Users (LoginName);");
 			sb.AppendLine("CREATE INDEX IF NOT EXISTS UserLicenses_User ON UserLicenses ( IdUser );");
-			sb.AppendLine("CREATE INDEX IF NOT EXISTS Projects_Active ON Users (Active);");
+			sb.AppendLine("CREATE INDEX IF NOT EXISTS Projects_Active ON Projects (Active);");
 			sb.AppendLine("CREATE INDEX IF NOT EXISTS PropertyValues_Definition ON PropertyValues (IdDefinition);");
 
             sb.AppendLine(this.AddServerInfoUpdate(null, 15));

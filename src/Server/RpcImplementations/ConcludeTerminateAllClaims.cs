@@ -52,8 +52,9 @@ namespace Elravo.Server.Server.RpcImplementations
                         Aws.LeaveExclusiveMode(Context, lProject.Guid, lProject.PartitionHash, lProject.SaveFileVersion);
                         Aws.UpdateLastChange(lProject.Guid);
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        throw new AbortProcessingException(RpcStatusCodes.DatabaseException, e.ToString());
                     }
 
                     Aws.Database.LogEvent(ServerEventType.AdminProjectPartitionsTerminated, Session.User, lProject, string.Format("ServerAdmin just terminated all partitions locks in project '{0}'", lProject), null);
